@@ -1,0 +1,8 @@
+namespace SelleZa.Bridge.Client
+{
+	public enum ClientState
+	{
+		Connected = 0,
+		Disconnected
+	}
+}

@@ -1,0 +1,24 @@
+namespace SelleZa.Bridge.Domain.DataTransfer.Messages.BridgeApi.Requests
+{
+    public class LiveStreamRequest
+    {
+        /// <summary>
+        /// Получение контекста состояния экземпляра приложения. Позволяет не запрашивать снова данные состояния, полученные экземпляром приложения.
+        /// </summary>
+        public string InstanceId { get; set; }
+        /// <summary>
+        /// Идентификатор Api-токена
+        /// </summary>
+        public string Token { get; set; }
+        /// <summary>
+        /// Выбранная пользователем камера
+        /// </summary>
+        /// <remarks>
+        /// Итоговое извлекаемое значение могут отличаться в зависимости от правил выбора камер 
+        /// (то есть, могут игнорировать индентификатор выбранной пользователем камеры)
+        /// </remarks>
+        public string CameraId { get; set; }
+
+
+    }
+}

@@ -1,0 +1,34 @@
+namespace SelleZa.Bridge.Domain.DataTransfer.Messages.BridgeApi.Responses
+{
+    /// <summary>
+    /// Контекст экземпляра приложения на основе значений, полученных в последний раз экземпляром приложения, остался неизменным.
+    /// </summary>
+    public class ConfigurationResponse
+    {
+        /// <summary>
+        /// Состояние в виде Json-строки.
+        /// </summary>
+        public string State { get; set; }
+
+        /// <summary>
+        /// Пройдена ли аутентификация 
+        /// </summary>
+        public bool IsAuthenticated { get; set; }
+
+        /// <summary>
+        /// Является ли обязательным прохождение аутентификации для получения данных из состояния
+        /// </summary>
+        public bool AuthRequired { get; set; } = true;
+ 
+        /// <summary>
+        /// Идентификатор часового пояса, указывающий правило перевода часов и календарь для него.
+        /// Пример: "Europe/Berlin", "Europe/Moscow", "America/Anchorage"
+        /// </summary>
+        public string TimeZoneId { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Версия приложения.
+        /// </summary>
+        public string AssemblyVersion { get; set; } = string.Empty;
+    }
+}
