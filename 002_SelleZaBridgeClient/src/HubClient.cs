@@ -261,9 +261,9 @@ namespace SelleZa.Bridge.Client
 				var connection = _connection;
 				if (connection != null)
 				{
-					Console.WriteLine("CheckInterval: " + connection.KeepAliveData.CheckInterval);
-					Console.WriteLine("Timeout: " + connection.KeepAliveData.Timeout);
-					Console.WriteLine("TimeoutWarning: " + connection.KeepAliveData.TimeoutWarning);
+					Console.WriteLine("CheckInterval: " + ((IConnection)connection).KeepAliveData.CheckInterval);
+					Console.WriteLine("Timeout: " + ((IConnection)connection).KeepAliveData.Timeout);
+					Console.WriteLine("TimeoutWarning: " + ((IConnection)connection).KeepAliveData.TimeoutWarning);
 				}
 
 				Console.WriteLine("DeadlockErrorTimeout: " + _connection.DeadlockErrorTimeout);
@@ -371,7 +371,7 @@ namespace SelleZa.Bridge.Client
 										   InstanceId = ClientId,
 										   CameraId = request.CameraId,
 										   File = new byte[0],
-										   Result = RequestResult.InvalidToken
+										   Result = RequestResult.IncorrectToken
 									   };
 						}
 
@@ -426,7 +426,7 @@ namespace SelleZa.Bridge.Client
 								  {
 									  InstanceId = ClientId,
 									  TimeZoneId = TimeZoneInfo.Local.Id,
-									  Result = RequestResult.InvalidToken
+									  Result = RequestResult.IncorrectToken
 								  };
 									
 						response = res;
@@ -474,7 +474,7 @@ namespace SelleZa.Bridge.Client
 						var res = new ConfigurationResponse
 								  {
 									  InstanceId = ClientId,
-									  Result = RequestResult.InvalidToken,
+									  Result = RequestResult.IncorrectToken,
 									  TimeZoneId = TimeZoneInfo.Local.Id
 								  };
 
@@ -543,7 +543,7 @@ namespace SelleZa.Bridge.Client
 						response = new TokenResponse
 								   {
 									   InstanceId = ClientId,
-									   Result = RequestResult.InvalidToken,
+									   Result = RequestResult.IncorrectToken,
 									   TimeZoneId = TimeZoneInfo.Local.Id
 								   };
 					}
@@ -582,7 +582,7 @@ namespace SelleZa.Bridge.Client
 						var res = new LiveStreamResponse
 								  {
 									  InstanceId = ClientId,
-									  Result = RequestResult.InvalidToken,
+									  Result = RequestResult.IncorrectToken,
 									  CameraId = request.CameraId
 								  };
 
