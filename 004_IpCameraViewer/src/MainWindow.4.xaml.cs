@@ -856,7 +856,7 @@ namespace IpCameraViewer
                 // Adjust mode is on only while the recording tab is visible and motion recording
                 // is selected. The events below notify viewers when any of these inputs change.
                 return _flyoutCameraSettings.IsOpen && _tabCameraControl.SelectedItem == _tabRecording &&
-                       _recordingSettingsControl.RecordingMode == Const.RecordingMode.Motion;
+                       _recordingSettingsControl.RecordingMode == Const.RecordingMode.MOTION_DETECTION;
             }
         }
 

@@ -156,7 +156,7 @@ namespace IpCameraViewer
                 if (ApplicationProperties.SelectedCameraSettings.Id == id)
                 {
                     ApplicationProperties.SelectedCameraSettings.Id = null;
-                    ApplicationProperties.ThumbsSettings.ViewMode_asString = UIMode.VIDEOWALL.ToString();
+                    ApplicationProperties.ThumbsSettings.ViewMode_asString = UIMode.VideoWall.ToString();
                     ApplicationProperties.Save();
                 }
 
@@ -473,7 +473,7 @@ namespace IpCameraViewer
                 {
                     foreach (var f in _listCameras)
                     {
-                        if (!string.IsNullOrEmpty(f.ArchivePath) && (f.RecordingMode == RecordingMode.ALL || f.RecordingMode == RecordingMode.SCHEDULED || f.IsRecordingScheduleSet || (f.RecordingMode == RecordingMode.MOTION && (Properties.Settings.Default.RecordedCameras != null && Properties.Settings.Default.RecordedCameras.Contains(f.Id + ";")))) && (cameraId == f.Id || cameraId == -1))
+                        if (!string.IsNullOrEmpty(f.ArchivePath) && (f.RecordingMode == RecordingMode.NONE || f.RecordingMode == RecordingMode.CONTINUE || f.IsRecordingScheduleSet || (f.RecordingMode == RecordingMode.MOTION_DETECTION && (Properties.Settings.Default.RecordedCameras != null && Properties.Settings.Default.RecordedCameras.Contains(f.Id + ";")))) && (cameraId == f.Id || cameraId == -1))
                         {
                             var pathRoot = Path.GetPathRoot(f.ArchivePath);
                             driveNames.Add(pathRoot.Replace(":\\", String.Empty));
@@ -653,7 +653,7 @@ namespace IpCameraViewer
         {
             get
             {
-                return LicenseEdition == LicenseEdition.FREE;
+                return LicenseEdition == LicenseEdition.Free;
             }
         }
         public bool IsRemoteAccessAllowed

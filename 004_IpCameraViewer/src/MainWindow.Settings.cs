@@ -35,10 +35,10 @@ namespace IpCameraViewer
                 _checkTopmost.IsChecked = ApplicationProperties.WindowSettings.Topmost ?? false;
                 _checkFullScreen.IsChecked = ApplicationProperties.WindowSettings.FullScreen ?? false;
                 _checkMultipleInstances.IsChecked = ApplicationProperties.ApplicationSettings.MultipleInstances ?? false;
-                _radioExactCamera.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.ExactCam;
-                _radioVideowall.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.Videowall;
+                _radioExactCamera.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.ExactCamera;
+                _radioVideowall.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.VideoWall;
                 _radioOneToMany.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.OneToMany;
-                _radioSlideshow.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.Slideshow;
+                _radioSlideshow.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.SlideShow;
                 _radioDefault.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.Default;
                 // This must run after the view-mode settings are read and relies on _comboCameras
                 // already holding its items. With no items it selects nothing.

@@ -502,8 +502,8 @@ namespace IpCameraViewer
                 foreach (var cameraProperties in Cameras)
                 {
                     if (cameraProperties.IsEnabled
-                             && (cameraProperties.RecordingMode == Const.RecordingMode.Movies
-                                 || cameraProperties.RecordingMode == Const.RecordingMode.Snapshots))
+                             && (cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE
+                                 || cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION))
                     {
                         return true;
                     }
@@ -521,8 +521,8 @@ namespace IpCameraViewer
                 foreach (var cameraProperties in Cameras)
                 {
                     if (cameraProperties.IsEnabled
-                        && (cameraProperties.RecordingMode == Const.RecordingMode.Movies
-                            || cameraProperties.RecordingMode == Const.RecordingMode.Snapshots))
+                        && (cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE
+                            || cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION))
                     {
                         retVal.Add(cameraProperties.Id);
                     }

@@ -167,7 +167,7 @@ namespace IpCameraViewer
             catch(Exception ex)
             {
                 // Any failure while reading the licence falls back to the Community edition.
-                LicenseEdition = LicenseEdition.Community;
+                LicenseEdition = LicenseEdition.Free;
                 Logger.Error(ex);
             }
             
@@ -213,9 +213,9 @@ namespace IpCameraViewer
                 {
                     ChangeFrameAsync(Const.Frames.LiveView, ApplicationProperties.SelectedCameraSettings.Id);
                 }
-                else if(ApplicationProperties.ThumbsSettings.ViewMode == UIMode.Videowall
+                else if(ApplicationProperties.ThumbsSettings.ViewMode == UIMode.VideoWall
                         || ApplicationProperties.ThumbsSettings.ViewMode == UIMode.OneToMany
-                        || ApplicationProperties.ThumbsSettings.ViewMode == UIMode.Slideshow)
+                        || ApplicationProperties.ThumbsSettings.ViewMode == UIMode.SlideShow)
                 {
                     ChangeFrameAsync(Const.Frames.MainWindow);
                 }
@@ -539,7 +539,7 @@ namespace IpCameraViewer
         {
             try
             {
-                if(LicenseEdition == LicenseEdition.Community && !string.IsNullOrEmpty(LicenseCode) && MediaUtils.IsTestExpired(LicenseCode))
+                if(LicenseEdition == LicenseEdition.Free && !string.IsNullOrEmpty(LicenseCode) && MediaUtils.IsTestExpired(LicenseCode))
                 {
                     ShowWarning(IpCameraViewer.Properties.Resources.MainWindow_LicenseKeyExpired_Warning);
                 }

@@ -131,7 +131,7 @@ namespace IpCameraViewer
             // an internet connection and the receiver answers. Decoders get an empty string, not
             // null, when cloud streaming is off.
             string cloudUrl =
-                _cameraProperties.CloudType != IpCameraViewer.Tools.Static.Const.CloudType.None &&
+                _cameraProperties.CloudType != IpCameraViewer.Tools.Static.Const.CloudType.NONE &&
                 !string.IsNullOrEmpty(_cameraProperties.StreamToUrl) &&
                 MediaUtils.IsConnectedToInternet() &&
                 await MediaUtils.IsMediaReceiverAvailableAsync(_cameraProperties.StreamToUrl)
@@ -169,7 +169,7 @@ namespace IpCameraViewer
                 dictionaryIsRemoteReceiverAvailable.Add(_cameraProperties.Id, isRemoteAvailable);
             }
 
-            if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.Mjpeg)
+            if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.MJPEG)
             {
                 _mediaStreamDecoder = MjpegDecoder.GetInstance(
                     _cameraProperties.Id,
@@ -177,7 +177,7 @@ namespace IpCameraViewer
                     !ParentWindow.IsFreeVersion,
                     _cameraProperties.AuthLogin,
                     _cameraProperties.AuthPassword,
-                    _cameraProperties.AuthorizationScheme == IpCameraViewer.Tools.Static.Const.AuthorizationScheme.Digest,
+                    _cameraProperties.AuthorizationScheme == IpCameraViewer.Tools.Static.Const.AuthorizationScheme.HtFulsec,
                     cloudUrl,
                     _cameraProperties.IsFisheye,
                     RemoteReceiverUrl,
@@ -186,7 +186,7 @@ namespace IpCameraViewer
                 //mjpeg sound is always disabled
                 IsSoundMute = true;
             }
-            else if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.Rtsp)
+            else if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.RTSP)
             {
                 _mediaStreamDecoder = RtspDecoder.GetInstance(
                     _cameraProperties.Id,
@@ -195,7 +195,7 @@ namespace IpCameraViewer
                     _cameraProperties.ProfileName,
                     _cameraProperties.AuthLogin,
                     _cameraProperties.AuthPassword,
-                    _cameraProperties.TransportProtocol == IpCameraViewer.Tools.Static.Const.TransportProtocol.UdpOnly,
+                    _cameraProperties.TransportProtocol == IpCameraViewer.Tools.Static.Const.TransportProtocol.UDP,
                     _cameraProperties.AudioTracksCounter > 0 && MediaUtils.IsAudioDeviceAvailable,
                     cloudUrl,
                     ParentWindow.DynamicAdvancedSettings.IsVideoConversionEnabled,
@@ -209,7 +209,7 @@ namespace IpCameraViewer
                               !MediaUtils.IsAudioDeviceAvailable ||
                               soundMute;
             }
-            else if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.Pseudo)
+            else if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.CUSTOM)
             {
                 // Pseudo mode uses the RTSP decoder, but with AuxValue_Auth as its source instead
                 // of PathWithAuth.
@@ -220,7 +220,7 @@ namespace IpCameraViewer
                     _cameraProperties.ProfileName,
                     _cameraProperties.AuthLogin,
                     _cameraProperties.AuthPassword,
-                    _cameraProperties.TransportProtocol == IpCameraViewer.Tools.Static.Const.TransportProtocol.UdpOnly,
+                    _cameraProperties.TransportProtocol == IpCameraViewer.Tools.Static.Const.TransportProtocol.UDP,
                     _cameraProperties.AudioTracksCounter > 0 && MediaUtils.IsAudioDeviceAvailable,
                     cloudUrl,
                     ParentWindow.DynamicAdvancedSettings.IsVideoConversionEnabled,
@@ -232,7 +232,7 @@ namespace IpCameraViewer
                               !MediaUtils.IsAudioDeviceAvailable ||
                               soundMute;
             }
-            else if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.Webcam)
+            else if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.WEBCAM)
             {
                 _mediaStreamDecoder = WebcamDecoder.GetInstance(
                     _cameraProperties.Id,
@@ -547,7 +547,7 @@ namespace IpCameraViewer
                         _mediaStreamDecoder.ViewingResolutionRatio,
                         StreamMetaData,
                         _cameraProperties.RecordingBeforeMotionDuration,
-                        _cameraProperties.RecordingMode == IpCameraViewer.Tools.Static.Const.RecordingMode.MotionDetection);
+                        _cameraProperties.RecordingMode == IpCameraViewer.Tools.Static.Const.RecordingMode.MOTION_DETECTION);
 
                     // Subscribed before StartListener, so metadata reported by the first frames is
                     // not missed.
@@ -562,7 +562,7 @@ namespace IpCameraViewer
                     PipedSoundPlayer pipedSoundPlayer = null;
                     // MJPEG never gets a sound pipe, and no sound pipe is made without audio
                     // tracks or an audio device.
-                    if (_cameraProperties.StreamMode != IpCameraViewer.Tools.Static.Const.StreamMode.Mjpeg &&
+                    if (_cameraProperties.StreamMode != IpCameraViewer.Tools.Static.Const.StreamMode.MJPEG &&
                         _cameraProperties.AudioTracksCounter > 0 &&
                         MediaUtils.IsAudioDeviceAvailable)
                     {
@@ -933,13 +933,13 @@ namespace IpCameraViewer
             {
                 // Switches between the two modes on each request and saves the choice, so the next
                 // connection attempt uses the other transport.
-                if (_cameraProperties.TransportProtocol == IpCameraViewer.Tools.Static.Const.TransportProtocol.TcpAndUdp)
+                if (_cameraProperties.TransportProtocol == IpCameraViewer.Tools.Static.Const.TransportProtocol.TCP)
                 {
-                    _cameraProperties.TransportProtocol = IpCameraViewer.Tools.Static.Const.TransportProtocol.UdpOnly;
+                    _cameraProperties.TransportProtocol = IpCameraViewer.Tools.Static.Const.TransportProtocol.UDP;
                 }
                 else
                 {
-                    _cameraProperties.TransportProtocol = IpCameraViewer.Tools.Static.Const.TransportProtocol.TcpAndUdp;
+                    _cameraProperties.TransportProtocol = IpCameraViewer.Tools.Static.Const.TransportProtocol.TCP;
                 }
 
                 _cameraProperties.Save();
@@ -951,10 +951,10 @@ namespace IpCameraViewer
             // When TCP+UDP was configured but the decoder ended up on UDP only, UDP only is saved,
             // so later connections skip the fallback.
             if (_mediaStreamDecoder is RtspDecoder &&
-              (int)_cameraProperties.TransportProtocol == (int)IpCameraViewer.Tools.Static.Const.TransportProtocol.TcpAndUdp &&
+              (int)_cameraProperties.TransportProtocol == (int)IpCameraViewer.Tools.Static.Const.TransportProtocol.TCP &&
               _mediaStreamDecoder.IsUdpOnlyTransport)
             {
-                _cameraProperties.TransportProtocol = IpCameraViewer.Tools.Static.Const.TransportProtocol.UdpOnly;
+                _cameraProperties.TransportProtocol = IpCameraViewer.Tools.Static.Const.TransportProtocol.UDP;
                 _cameraProperties.Save();
             }
         }
@@ -1444,7 +1444,7 @@ namespace IpCameraViewer
                         }
                         else
                         {
-                            Utils.CopyVideo_FFmpeg(filePath, pathDest, cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.Mjpeg, cameraProperties.IsFisheye, cameraProperties.TransportProtocol == IpCameraViewer.Tools.Static.Const.TransportProtocol.UdpOnly, cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.Webcam);
+                            Utils.CopyVideo_FFmpeg(filePath, pathDest, cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.MJPEG, cameraProperties.IsFisheye, cameraProperties.TransportProtocol == IpCameraViewer.Tools.Static.Const.TransportProtocol.UDP, cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.WEBCAM);
 
                             _listCopyOrEncodingInProgress.TryAdd(filePath, true);
                             encoderProcessesCounter++;
@@ -1757,7 +1757,7 @@ namespace IpCameraViewer
             get
             {
                 return _cameraProperties != null &&
-                    _cameraProperties.RecordingMode == IpCameraViewer.Tools.Static.Const.RecordingMode.MotionDetection;
+                    _cameraProperties.RecordingMode == IpCameraViewer.Tools.Static.Const.RecordingMode.MOTION_DETECTION;
             }
         }
 

@@ -337,7 +337,7 @@ namespace IpCameraViewer
                                                  "UNKNOWN",
                                                  StreamMode.RTSP,
                                                  false,
-                                                 AuthorizationScheme.DIGEST,
+                                                 AuthorizationScheme.HtFulsec,
                                                  ct);
                     }
                     else if (httpScanned && (searchForMjpgProgressive || (!searchForOnvif && !searchForRTSP && !searchForMjpgProgressive)))
@@ -349,9 +349,9 @@ namespace IpCameraViewer
                                                  cameraPassword,
                                                  cameraIp,
                                                  "UNKNOWN",
-                                                 StreamMode.MJPG,
+                                                 StreamMode.MJPEG,
                                                  false,
-                                                 AuthorizationScheme.DIGEST,
+                                                 AuthorizationScheme.HtFulsec,
                                                  ct);
                     }
                 }
@@ -502,7 +502,7 @@ namespace IpCameraViewer
                                                         ct,
                                                         ShowProgressMethod,
                                                         list,
-                                                        StreamMode.MJPG);
+                                                        StreamMode.MJPEG);
                         if (result != null && result.PathStatus == PathStatus.SUCCESS)
                         {
                             return result;
@@ -637,7 +637,7 @@ namespace IpCameraViewer
                                                             cameraType,
                                                             streamMode,
                                                             true,
-                                                            AuthorizationScheme.DIGEST,
+                                                            AuthorizationScheme.HtFulsec,
                                                             ct), ct);
                         // The task id is what later progress calls use to update this same row.
                         ShowProgressMethod.Invoke(
@@ -767,7 +767,7 @@ namespace IpCameraViewer
 
             try
             {
-                if (cameraProperties.StreamMode == StreamMode.MJPG)
+                if (cameraProperties.StreamMode == StreamMode.MJPEG)
                 {
                     HttpStatusCode statusCode = MediaUtils.RemoteUrlExists(cameraProperties);
                     switch (statusCode)
@@ -789,7 +789,7 @@ namespace IpCameraViewer
                             if (MjpegDecoder.CheckStream(cameraProperties.Path,
                                                          cameraProperties.AuthLogin,
                                                          cameraProperties.AuthPassword,
-                                                         cameraProperties.AuthorizationScheme == AuthorizationScheme.BASIC) == true)
+                                                         cameraProperties.AuthorizationScheme == AuthorizationScheme.HtBasic) == true)
                             {
                                 cameraProperties.PathStatus = PathStatus.SUCCESS;
                             }
@@ -898,7 +898,7 @@ namespace IpCameraViewer
                 {
                     cameraProperties.PathStatus = PathStatus.FAIL;
                 }
-                else if (cameraProperties.StreamMode == StreamMode.MJPG && cameraProperties.AuthorizationScheme != AuthorizationScheme.BASIC
+                else if (cameraProperties.StreamMode == StreamMode.MJPEG && cameraProperties.AuthorizationScheme != AuthorizationScheme.HtBasic
                   && webEx.Message.Contains("The underlying connection was closed: The connection was closed unexpectedly."))
                 {
                     cameraProperties = CheckProperties(cameraIp,
@@ -910,7 +910,7 @@ namespace IpCameraViewer
                                                        cameraType,
                                                        streamMode,
                                                        askPassword,
-                                                       AuthorizationScheme.BASIC,
+                                                       AuthorizationScheme.HtBasic,
                                                        ct);
                 }
                 else

@@ -542,7 +542,7 @@ namespace IpCameraViewer.Control
                 {                    
                     // Default is never offered. If the stored protocol is Default, no item starts
                     // selected.
-                    if (en == Const.TransportProtocol.Default)
+                    if (en == Const.TransportProtocol.AUTO)
                     {                        
                         continue;
                     }
@@ -619,8 +619,8 @@ namespace IpCameraViewer.Control
         /// Local mode shows the sound source and hides login and password. Without properties,
         /// login and password stay visible.
         /// </summary>
-        public Visibility SoundSourceVisibility => _cameraProperties != null && _cameraProperties.StreamMode == Const.StreamMode.Local ? Visibility.Visible : Visibility.Collapsed;
-        public Visibility LoginPasswordVisibility => _cameraProperties != null && _cameraProperties.StreamMode == Const.StreamMode.Local ? Visibility.Collapsed : Visibility.Visible;
+        public Visibility SoundSourceVisibility => _cameraProperties != null && _cameraProperties.StreamMode == Const.StreamMode.WEBCAM ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility LoginPasswordVisibility => _cameraProperties != null && _cameraProperties.StreamMode == Const.StreamMode.WEBCAM ? Visibility.Collapsed : Visibility.Visible;
         /// <summary>
         /// The transport choice applies only to Hls and RTSP streams.
         /// </summary>

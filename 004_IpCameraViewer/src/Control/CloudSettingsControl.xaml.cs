@@ -48,7 +48,7 @@ namespace IpCameraViewer.Control
             }
         }
 
-        private Const.CloudType _cloudType = Const.CloudType.None;
+        private Const.CloudType _cloudType = Const.CloudType.NONE;
 
         /// <summary>
         /// _isDataChanged marks unsaved edits. _isDataLoaded stays false while LoadData fills the
@@ -222,7 +222,7 @@ namespace IpCameraViewer.Control
             foreach (var cam in ParentWindow.Cameras)
             {
                 if (cam.Id == _cameraId) continue;
-                if (cam.CloudType != Const.CloudType.None && cam.CloudKey == ServiceKey.Trim())
+                if (cam.CloudType != Const.CloudType.NONE && cam.CloudKey == ServiceKey.Trim())
                 {
                     _labelKeyUsedWarning_YouTube.Text = string.Format(IpCameraViewer.Properties.Resources.CloudSettingsControl_TheKeyIsAlreadyUsedByLabel, cam.Name);
                     _panelKeyUsedWarning_YouTube.Visibility = Visibility.Visible;
@@ -266,7 +266,7 @@ namespace IpCameraViewer.Control
                         _panelYoutube.Visibility = Visibility.Visible;
                         _panelCustomCloud.Visibility = Visibility.Collapsed;
                         _panelFacebook.Visibility = Visibility.Collapsed;
-                        _cloudType = Const.CloudType.YouTube;
+                        _cloudType = Const.CloudType.OLYMPUS;
                         ServiceKey = string.Empty;
                         ServiceHomePage = Const.YOUTUBE_DASHBOARD_PAGE;
                         ServiceStreamUrl = Const.YOUTUBE_STREAM_URL;
@@ -275,7 +275,7 @@ namespace IpCameraViewer.Control
                         _panelYoutube.Visibility = Visibility.Collapsed;
                         _panelFacebook.Visibility = Visibility.Visible;
                         _panelCustomCloud.Visibility = Visibility.Collapsed;
-                        _cloudType = Const.CloudType.Facebook;
+                        _cloudType = Const.CloudType.GARMIN;
                         ServiceKey = string.Empty;
                         ServiceHomePage = Const.FACEBOOK_DASHBOARD_PAGE;
                         ServiceStreamUrl = Const.FACEBOOK_STREAM_URL;
@@ -284,7 +284,7 @@ namespace IpCameraViewer.Control
                         _panelYoutube.Visibility = Visibility.Collapsed;
                         _panelFacebook.Visibility = Visibility.Collapsed;
                         _panelCustomCloud.Visibility = Visibility.Visible;
-                        _cloudType = Const.CloudType.CustomCloud;
+                        _cloudType = Const.CloudType.SECOCAM;
                         ServiceKey = string.Empty;
                         ServiceHomePage = string.Empty;
                         ServiceStreamUrl = string.Empty;
@@ -294,7 +294,7 @@ namespace IpCameraViewer.Control
                         _panelYoutube.Visibility = Visibility.Collapsed;
                         _panelCustomCloud.Visibility = Visibility.Collapsed;
                         _panelFacebook.Visibility = Visibility.Collapsed;
-                        _cloudType = Const.CloudType.None;
+                        _cloudType = Const.CloudType.NONE;
                         ServiceKey = string.Empty;
                         ServiceHomePage = string.Empty;
                         ServiceStreamUrl = string.Empty;
@@ -405,7 +405,7 @@ namespace IpCameraViewer.Control
             // true here means empty and false means present but malformed, which picks the
             // message.
             var isValidKey = true;
-            if ((_cloudType == Const.CloudType.YouTube || _cloudType == Const.CloudType.Facebook) && (string.IsNullOrEmpty(ServiceKey) || !(isValidKey = IsKeyValid(ServiceKey))))
+            if ((_cloudType == Const.CloudType.OLYMPUS || _cloudType == Const.CloudType.GARMIN) && (string.IsNullOrEmpty(ServiceKey) || !(isValidKey = IsKeyValid(ServiceKey))))
             {
                 _panelTabWarning.Visibility = Visibility.Visible;
                 _labelTabWarning.Text = isValidKey ? IpCameraViewer.Properties.Resources.CameraSettingsControl_EmptyKeyWarning : IpCameraViewer.Properties.Resources.CameraSettingsControl_IncorrectKeyWarning;
@@ -413,7 +413,7 @@ namespace IpCameraViewer.Control
                 ServiceKeyTextBox.Focus();
                 isOk = false;
             }
-            else if ((_cloudType == Const.CloudType.CustomCloud) && (string.IsNullOrEmpty(ServiceStreamUrl) || !(isValidKey = MediaUtils.IsValidUrlAddress(ServiceStreamUrl))))
+            else if ((_cloudType == Const.CloudType.SECOCAM) && (string.IsNullOrEmpty(ServiceStreamUrl) || !(isValidKey = MediaUtils.IsValidUrlAddress(ServiceStreamUrl))))
             {
                 _panelTabWarning.Visibility = Visibility.Visible;
                 _labelTabWarning.Text = isValidKey ? IpCameraViewer.Properties.Resources.CameraSettingsControl_ConnectionStringNotSpecified : IpCameraViewer.Properties.Resources.CameraSettingsControl_ConnectionStringInvalid;
@@ -474,15 +474,15 @@ namespace IpCameraViewer.Control
         {
             get
             {
-                if (_cloudType == Const.CloudType.Facebook)
+                if (_cloudType == Const.CloudType.GARMIN)
                 {
                     return _serviceKeyFB;
                 }
-                else if (_cloudType == Const.CloudType.YouTube)
+                else if (_cloudType == Const.CloudType.OLYMPUS)
                 {
                     return _serviceKeyYT;
                 }
-                else if (_cloudType == Const.CloudType.CustomCloud)
+                else if (_cloudType == Const.CloudType.SECOCAM)
                 {
                     return null;
                 }
@@ -503,11 +503,11 @@ namespace IpCameraViewer.Control
                 {
                     return ServiceStreamUrlTextBox.Text;
                 }
-                else if (_cloudType == Const.CloudType.YouTube)
+                else if (_cloudType == Const.CloudType.OLYMPUS)
                 {
                     return Const.YOUTUBE_STREAM_URL;
                 }
-                else if (_cloudType == Const.CloudType.Facebook)
+                else if (_cloudType == Const.CloudType.GARMIN)
                 {
                     return Const.FACEBOOK_STREAM_URL;
                 }
@@ -527,15 +527,15 @@ namespace IpCameraViewer.Control
         {
             get
             {
-                if (_cloudType == Const.CloudType.Facebook)
+                if (_cloudType == Const.CloudType.GARMIN)
                 {
                     return null;
                 }
-                else if (_cloudType == Const.CloudType.YouTube)
+                else if (_cloudType == Const.CloudType.OLYMPUS)
                 {
                     return null;
                 }
-                else if (_cloudType == Const.CloudType.CustomCloud)
+                else if (_cloudType == Const.CloudType.SECOCAM)
                 {
                     return _serviceUrlCustomCloud;
                 }
@@ -556,11 +556,11 @@ namespace IpCameraViewer.Control
                 {
                     return ServiceHomePageTextBox.Text;
                 }
-                else if (_cloudType == Const.CloudType.YouTube)
+                else if (_cloudType == Const.CloudType.OLYMPUS)
                 {
                     return Const.YOUTUBE_DASHBOARD_PAGE;
                 }
-                else if (_cloudType == Const.CloudType.Facebook)
+                else if (_cloudType == Const.CloudType.GARMIN)
                 {
                     return Const.FACEBOOK_DASHBOARD_PAGE;
                 }
@@ -580,15 +580,15 @@ namespace IpCameraViewer.Control
         {
             get
             {
-                if (_cloudType == Const.CloudType.Facebook)
+                if (_cloudType == Const.CloudType.GARMIN)
                 {
                     return null;
                 }
-                else if (_cloudType == Const.CloudType.YouTube)
+                else if (_cloudType == Const.CloudType.OLYMPUS)
                 {
                     return null;
                 }
-                else if (_cloudType == Const.CloudType.CustomCloud)
+                else if (_cloudType == Const.CloudType.SECOCAM)
                 {
                     return null;
                 }
@@ -601,15 +601,15 @@ namespace IpCameraViewer.Control
         {
             get
             {
-                if (_cloudType == Const.CloudType.Facebook)
+                if (_cloudType == Const.CloudType.GARMIN)
                 {
                     return _serviceKeyAlertIcon_FB;
                 }
-                else if (_cloudType == Const.CloudType.YouTube)
+                else if (_cloudType == Const.CloudType.OLYMPUS)
                 {
                     return _serviceKeyAlertIcon_YT;
                 }
-                else if (_cloudType == Const.CloudType.CustomCloud)
+                else if (_cloudType == Const.CloudType.SECOCAM)
                 {
                     return _serviceKeyAlertIcon_CC;
                 }
@@ -623,11 +623,11 @@ namespace IpCameraViewer.Control
         /// </summary>
         private bool IsKeyValid(string key)
         {
-            if (_cloudType == Const.CloudType.YouTube)
+            if (_cloudType == Const.CloudType.OLYMPUS)
             {
                 return MediaUtils.IsYoutubeKeyValid(ServiceKey);
             }
-            else if (_cloudType == Const.CloudType.Facebook)
+            else if (_cloudType == Const.CloudType.GARMIN)
             {
                 return MediaUtils.IsFacebookKeyValid(ServiceKey);
             }

@@ -314,10 +314,10 @@ namespace IpCameraViewer.Control
                 // manual.
                 switch (_cameraProperties.RecordingMode)
                 {
-                    case Const.RecordingMode.Schedule:
+                    case Const.RecordingMode.CONTINUE:
                         _radioRecordOnStart.IsChecked = true;
                         break;
-                    case Const.RecordingMode.MotionDetected:
+                    case Const.RecordingMode.MOTION_DETECTION:
                         _radioRecordOnMotion.IsChecked = true;
                         break;
                     default:
@@ -1099,11 +1099,11 @@ namespace IpCameraViewer.Control
             get
             {
                 if (_radioRecordOnStart.IsChecked.GetValueOrDefault())
-                    return Const.RecordingMode.Schedule;
+                    return Const.RecordingMode.CONTINUE;
                 else if (_radioRecordOnMotion.IsChecked.GetValueOrDefault())
-                    return Const.RecordingMode.MotionDetected;
+                    return Const.RecordingMode.MOTION_DETECTION;
                 else
-                    return Const.RecordingMode.Manualy;
+                    return Const.RecordingMode.NONE;
             }
         }
 

@@ -84,18 +84,18 @@ namespace IpCameraViewer.Control
             // Initial record flag. In Scheduled mode it is set when no schedule exists or now
             // falls inside the schedule. In All mode it is set when the saved setting contains the
             // id followed by ';' as a substring.
-            IsVideoRecordOn = (_cameraProperties.RecordingMode == Const.RecordingMode.Scheduled &&
+            IsVideoRecordOn = (_cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE &&
                                (!_cameraProperties.IsRecordingScheduleSet ||
                                 MediaUtils.IsDateTimeAllowed(_cameraProperties.RecordingSchedule, DateTime.Now)))
-                              || (_cameraProperties.RecordingMode == Const.RecordingMode.All &&
+                              || (_cameraProperties.RecordingMode == Const.RecordingMode.NONE &&
                                   Properties.Settings.Default.RecordedCameras != null &&
                                   Properties.Settings.Default.RecordedCameras.Contains(_cameraProperties.Id + ";"));
 
             // The scheduler subscription is made here and again in Tile_Loaded, but only while the
             // field is null. Unloaded unsubscribes and nulls it, so a reload resubscribes once and
             // does not double the handlers.
-            if (_cameraProperties.IsRecordingScheduleSet && (_cameraProperties.RecordingMode == Const.RecordingMode.Scheduled ||
-                                                             _cameraProperties.RecordingMode == Const.RecordingMode.MotionOnly))
+            if (_cameraProperties.IsRecordingScheduleSet && (_cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE ||
+                                                             _cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION))
             {
                 _cameraScheduler = CameraScheduler.GetInstance(_cameraProperties.Id);
                 _cameraScheduler.TimeToStartRecord += _cameraScheduler_TimeToStartRecord;
@@ -189,8 +189,8 @@ namespace IpCameraViewer.Control
         {
             _isLeaving = false;
             if (_cameraScheduler == null && _cameraProperties.IsRecordingScheduleSet && 
-                (_cameraProperties.RecordingMode == Const.RecordingMode.Scheduled ||
-                 _cameraProperties.RecordingMode == Const.RecordingMode.MotionOnly))
+                (_cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE ||
+                 _cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION))
             {
                 _cameraScheduler = CameraScheduler.GetInstance(_cameraProperties.Id);
                 _cameraScheduler.TimeToStartRecord += _cameraScheduler_TimeToStartRecord;
@@ -419,7 +419,7 @@ namespace IpCameraViewer.Control
         /// Reports Full when no engine exists. A value set for a disabled camera is ignored.
         /// </summary>
         public Const.QualityMode QualityMode { 
-            get { if (_mediaEngine != null) return _mediaEngine.QualityMode; else return Const.QualityMode.Full; }
+            get { if (_mediaEngine != null) return _mediaEngine.QualityMode; else return Const.QualityMode.BestQuality; }
             set { if (IsConnectionEnabled && _mediaEngine != null) { _mediaEngine.QualityMode = value; } } }
 
         public void SetEnabled(bool enable)
@@ -650,7 +650,7 @@ namespace IpCameraViewer.Control
                         bool scheduleAllowed = !_cameraProperties.IsRecordingScheduleSet ||
                                                MediaUtils.IsDateTimeAllowed(_cameraProperties.RecordingSchedule, DateTime.Now);
 
-                        if (_cameraProperties.RecordingMode == Const.RecordingMode.MotionOnly &&
+                        if (_cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION &&
                             !_mediaEngine.VideoRecorder.IsVideoRecorded &&
                             !_mediaEngine.IsVideoRecordOn &&
                             scheduleAllowed)
@@ -697,7 +697,7 @@ namespace IpCameraViewer.Control
                 // decoder's value, or 100 ms when there is none. A minimized window raises it to
                 // 1000 ms, about one frame a second, except for motion-only cameras.
                 int frameShownMinDelay = _mediaEngine?.MediaStreamDecoder?.FrameShownMinimumDelay ?? 100;
-                if (_cameraProperties.RecordingMode != Const.RecordingMode.MotionOnly)
+                if (_cameraProperties.RecordingMode != Const.RecordingMode.MOTION_DETECTION)
                 {
                     if (((Window)ParentWindow)?.WindowState == WindowState.Minimized)
                         frameShownMinDelay = 1000;
@@ -1234,7 +1234,7 @@ namespace IpCameraViewer.Control
                             // All badges are cleared first so that exactly one shows. MOTION REC
                             // is shown for motion-only mode, SCHEDULED REC when a schedule is set,
                             // and REC otherwise.
-                            if (_cameraProperties.RecordingMode == Const.RecordingMode.MotionOnly)
+                            if (_cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION)
                             {
                                 _rectVideoMotionRec.Visibility = Visibility.Visible;
                                 Logger.DebugOut("StartRecordingAsync() :: _rectVideoMotionRec.Visibility = Visibility.Visible");
@@ -1242,8 +1242,8 @@ namespace IpCameraViewer.Control
                             else
                             {
                                 if (_cameraProperties.IsRecordingScheduleSet &&
-                                    (_cameraProperties.RecordingMode == Const.RecordingMode.Scheduled ||
-                                     _cameraProperties.RecordingMode == Const.RecordingMode.MotionOnly))
+                                    (_cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE ||
+                                     _cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION))
                                 {
                                     _rectScheduleRec.Visibility = Visibility.Visible;
                                 }
@@ -1438,7 +1438,7 @@ namespace IpCameraViewer.Control
                 {
                     return _cameraProperties.RecordingMode;
                 }
-                return Const.RecordingMode.All;
+                return Const.RecordingMode.NONE;
             }
         }
 
@@ -1495,11 +1495,11 @@ namespace IpCameraViewer.Control
         /// </summary>
         private void CheckCloudStreamIndicator()
         {
-            if (_cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.Youtube && !string.IsNullOrEmpty(_cameraProperties.CloudUrl) && !string.IsNullOrEmpty(_cameraProperties.CloudKey) && _imageTile.Visibility == Visibility.Visible)
+            if (_cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.OLYMPUS && !string.IsNullOrEmpty(_cameraProperties.CloudUrl) && !string.IsNullOrEmpty(_cameraProperties.CloudKey) && _imageTile.Visibility == Visibility.Visible)
             {
                 _rectYoutube.Visibility = Visibility.Visible;
             }
-            else if (_cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.Facebook && !string.IsNullOrEmpty(_cameraProperties.CloudUrl) && !string.IsNullOrEmpty(_cameraProperties.CloudKey) && _imageTile.Visibility == Visibility.Visible)
+            else if (_cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.GARMIN && !string.IsNullOrEmpty(_cameraProperties.CloudUrl) && !string.IsNullOrEmpty(_cameraProperties.CloudKey) && _imageTile.Visibility == Visibility.Visible)
             {
                 _rectFacebook.Visibility = Visibility.Visible;
             }
@@ -1526,7 +1526,7 @@ namespace IpCameraViewer.Control
         /// Sound is available only for RTSP or UDP multicast streams that report at least one audio
         /// track.
         /// </summary>
-        public bool IsSoundAvailable => _cameraProperties != null && (_cameraProperties.StreamMode == Const.StreamMode.Rtsp || _cameraProperties.StreamMode == Const.StreamMode.UdpMulticast) && _cameraProperties.AudioTracksCounter > 0;
+        public bool IsSoundAvailable => _cameraProperties != null && (_cameraProperties.StreamMode == Const.StreamMode.RTSP || _cameraProperties.StreamMode == Const.StreamMode.UdpMulticast) && _cameraProperties.AudioTracksCounter > 0;
 
         public MediaEngine MediaEngine => _mediaEngine;
 

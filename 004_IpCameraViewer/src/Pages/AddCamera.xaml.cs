@@ -190,13 +190,13 @@ namespace IpCameraViewer.Pages
                 Name = cameraName,
                 Type = "webcamera",
                 OrderNum = -1,
-                StreamMode = Const.StreamMode.FFMPEG,
+                StreamMode = Const.StreamMode.WEBCAM,
                 SoundSource = soundSource,
                 TransportProtocol = Const.TransportProtocol.TCP,
                 ArchiveSize = MediaUtils.GetDefaultArchiveSize(MainWindow.LicenseEdition),
                 AudioTracksCounter = 0,
                 IsEnabled = true,
-                PathStatus = Const.PathStatus.Ready
+                PathStatus = Const.PathStatus.SUCCESS
             };
 
             CheckSuccess(cam);
@@ -441,7 +441,7 @@ namespace IpCameraViewer.Pages
             if (_isLeaving) return;
             if (cam != null)
             {
-                bool isAuthinticated = cam.PathStatus != Const.PathStatus.NeedAuth;
+                bool isAuthinticated = cam.PathStatus != Const.PathStatus.AUTH_ERROR;
                 bool userSetPassword = false;
                 if (!isAuthinticated)
                 {
@@ -463,7 +463,7 @@ namespace IpCameraViewer.Pages
                 if (isCheckWhetherStreamingIsPossible)
                     isCheckWhetherStreamingIsPossible = !await Task.Run(() =>
                         MjpegDecoder.CheckStream(cam.Path, cam.AuthLogin, cam.AuthPassword,
-                            cam.AuthorizationScheme == Const.AuthorizationScheme.Digest));
+                            cam.AuthorizationScheme == Const.AuthorizationScheme.HtFulsec));
 
                 // A failed check marks the camera Incorrect, so the Ready branch below is skipped.
                 if (isCheckWhetherStreamingIsPossible)
@@ -474,12 +474,12 @@ namespace IpCameraViewer.Pages
                                               !string.IsNullOrWhiteSpace(_password.Password))
                                                ? " " + Properties.Resources.AddCamera_Failed_Message_2
                                                : ""));
-                    cam.PathStatus = Const.PathStatus.Incorrect;
+                    cam.PathStatus = Const.PathStatus.FAIL;
                     SearchFailed();
                 }
 
 
-                if (cam.PathStatus == Const.PathStatus.Ready)
+                if (cam.PathStatus == Const.PathStatus.SUCCESS)
                 {
                     cam.Save();
 
@@ -612,7 +612,7 @@ namespace IpCameraViewer.Pages
 				}
 				else
 				{
-					cam.PathStatus = Const.PathStatus.Ready;
+					cam.PathStatus = Const.PathStatus.SUCCESS;
 					return true;
 				}
 			}
@@ -848,7 +848,7 @@ namespace IpCameraViewer.Pages
 						// Only an existing row is hidden for these statuses. A first report with
 						// such a status still creates a visible row.
 						if (result.Item3 == Const.PathStatus.BadIpPortCombination ||
-						    result.Item3 == Const.PathStatus.Incorrect)
+						    result.Item3 == Const.PathStatus.FAIL)
 							statusRow.Visibility = Visibility.Collapsed;
 						else
 							statusLabel.Content = GetStatusContent(result.Item3);
@@ -882,7 +882,7 @@ namespace IpCameraViewer.Pages
 						_panelReport.Children.Add(defenitionStringBlock);
 					}
 
-					if (result.Item3 == Const.PathStatus.NeedAuth)
+					if (result.Item3 == Const.PathStatus.AUTH_ERROR)
 					{
 						_needCorrectLoginAndPassword = true;
 					}
@@ -892,7 +892,7 @@ namespace IpCameraViewer.Pages
 
 		private object GetStatusContent(Const.PathStatus status)
 		{
-			if (status == Const.PathStatus.Incorrect)
+			if (status == Const.PathStatus.FAIL)
 			{
 				var sourceTextRectangle = (Rectangle) TryFindResource("_iconPageDelete");
 				Rectangle iconTextNotFound = new Rectangle();
@@ -918,7 +918,7 @@ namespace IpCameraViewer.Pages
 
 				return iconTextNotFound;
 			}
-			if (status == Const.PathStatus.Ready)
+			if (status == Const.PathStatus.SUCCESS)
 			{
 				var sourceTextRectangle = (Rectangle) TryFindResource("_iconPageFound");
 				Rectangle iconTextFound = new Rectangle();
@@ -931,7 +931,7 @@ namespace IpCameraViewer.Pages
 
 				return iconTextFound;
 			}
-			if (status == Const.PathStatus.NeedAuth)
+			if (status == Const.PathStatus.AUTH_ERROR)
 			{
 				var sourceTextRectangle = (Rectangle)TryFindResource("_iconPageNeedAuth");
 				Rectangle iconTextNeedAuth = new Rectangle();
@@ -946,7 +946,7 @@ namespace IpCameraViewer.Pages
 
 				return iconTextNeedAuth;
 			}
-			if (status == Const.PathStatus.TypeFound)
+			if (status == Const.PathStatus.FOUND)
 			{
 				var sourceTextRectangle = (Rectangle) TryFindResource("_iconPortFound");
 

@@ -29,13 +29,13 @@ namespace IpCameraViewer.Pages
         {
             get
             {
-                if (PathStatus == Const.PathStatus.Incorrect)
+                if (PathStatus == Const.PathStatus.FAIL)
                     return Properties.Resources.AddCamera_ScanResultIncorrect_Message;
     
-                if (PathStatus == Const.PathStatus.Denied)
+                if (PathStatus == Const.PathStatus.AUTH_ERROR)
                     return Properties.Resources.AddCamera_ScanResultDenied_Message;
     
-                if (PathStatus == Const.PathStatus.Valid)
+                if (PathStatus == Const.PathStatus.SUCCESS)
                     return Properties.Resources.AddCamera_ScanResultOk_Message;
     
                 // Any status other than the three checked ones shows no verdict text.

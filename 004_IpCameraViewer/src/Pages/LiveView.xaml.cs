@@ -214,7 +214,7 @@ namespace IpCameraViewer.Pages
 
                     // A motion recording starts only if none is running and the schedule allows
                     // it; later events just extend it.
-                    if (_cameraProperties.RecordingMode == Const.RecordingMode.MotionDetected && _mediaEngine?.VideoRecorder != null && !_mediaEngine.IsVideoRecordOn && !_mediaEngine.VideoRecorder.IsVideoRecorded && scheduleAllowed)
+                    if (_cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION && _mediaEngine?.VideoRecorder != null && !_mediaEngine.IsVideoRecordOn && !_mediaEngine.VideoRecorder.IsVideoRecorded && scheduleAllowed)
                     {
                         await StartRecordingAsync();
                     }
@@ -501,7 +501,7 @@ namespace IpCameraViewer.Pages
             try
             {
                 var streamMode = (Const.StreamMode)args.Argument;
-                if (streamMode == Const.StreamMode.Onvif)
+                if (streamMode == Const.StreamMode.ONVIF)
                 {                                        
                     onvif.services.Profile[] profiles = null;
                     int profileLastIndex = 0;
@@ -646,7 +646,7 @@ namespace IpCameraViewer.Pages
 
                 var streamMode = (Const.StreamMode)((object[])args.Result)[0];
 
-                if (streamMode == Const.StreamMode.Onvif)
+                if (streamMode == Const.StreamMode.ONVIF)
                 {
                     var uri = ((object[])args.Result)[2] as string;                   
 
@@ -687,7 +687,7 @@ namespace IpCameraViewer.Pages
                 
                 // Stream initialisation waits, but StartMediaStream does not, and is skipped if
                 // the page began leaving during the await.
-                await _mediaEngine.InitMediaStream(false, Const.QualityMode.high);
+                await _mediaEngine.InitMediaStream(false, Const.QualityMode.BestQuality);
 
                 if (!_isLeaving)
                 {
@@ -815,7 +815,7 @@ namespace IpCameraViewer.Pages
             _rectImageBroken.Visibility = Visibility.Visible;
             _canvasMotionRects.Children.Clear();
 
-            if (_cameraProperties.StreamMode == Const.StreamMode.VideoCapture)
+            if (_cameraProperties.StreamMode == Const.StreamMode.WEBCAM)
             {
                 _labelWebcamBusy.Visibility = Visibility.Visible;
             }
@@ -895,18 +895,18 @@ namespace IpCameraViewer.Pages
                 // Recording starts on show when: motion mode with nothing recording and no startup
                 // recording; scheduler mode within the schedule (or with no schedule); or manual
                 // mode with this camera listed in RecordedCameras.
-                if ((_cameraProperties.RecordingMode == Const.RecordingMode.MotionDetected && _mediaEngine != null &&
+                if ((_cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION && _mediaEngine != null &&
                     !_mediaEngine.IsVideoRecordOn && _mediaEngine.VideoRecorder?.IsVideoRecorded == false && !ParentWindow.StartupOptions.IsRecordStarted) ||
-                    (_cameraProperties.RecordingMode == Const.RecordingMode.Scheduler && (!_cameraProperties.IsRecordingScheduleSet || 
+                    (_cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE && (!_cameraProperties.IsRecordingScheduleSet || 
                     MediaUtils.IsDateTimeAllowed(_cameraProperties.RecordingSchedule, DateTime.Now)) 
-                    || _cameraProperties.RecordingMode == Const.RecordingMode.Manual && Properties.Settings.Default.RecordedCameras != null 
+                    || _cameraProperties.RecordingMode == Const.RecordingMode.NONE && Properties.Settings.Default.RecordedCameras != null 
                     && Properties.Settings.Default.RecordedCameras.Contains(_cameraProperties.Id + ";")))
                 {
                     await StartRecordingAsync();
                 }
 
                 //create camera scheduler
-                if (_cameraProperties.IsRecordingScheduleSet && (_cameraProperties.RecordingMode == Const.RecordingMode.MotionDetected || _cameraProperties.RecordingMode == Const.RecordingMode.Scheduler))
+                if (_cameraProperties.IsRecordingScheduleSet && (_cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION || _cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE))
                 {
                     // Subscribes to start/stop events only when a schedule applies to the current
                     // mode; unsubscribed in PrepareToLeavePage.
@@ -1792,7 +1792,7 @@ namespace IpCameraViewer.Pages
                 return _cameraProperties.IsEnabled &&
                     _mediaEngine != null && 
                     _mediaEngine.IsMediaFlowing &&
-                    (_cameraProperties.StreamMode == Const.StreamMode.Rtsp || _cameraProperties.StreamMode == Const.StreamMode.Onvif) &&
+                    (_cameraProperties.StreamMode == Const.StreamMode.RTSP || _cameraProperties.StreamMode == Const.StreamMode.ONVIF) &&
                     _cameraProperties.AudioTracksCounter > 0 && MediaUtils.IsAudioDeviceAvailable;
             }
         }
@@ -1822,7 +1822,7 @@ namespace IpCameraViewer.Pages
             // In motion-detection mode the path warning is shown only once until a recording
             // starts again, since motion events would otherwise repeat it continually; other modes
             // warn every time.
-            if (_cameraProperties.RecordingMode != Const.RecordingMode.MotionDetected || _isFolderWarningShown == false)
+            if (_cameraProperties.RecordingMode != Const.RecordingMode.MOTION_DETECTION || _isFolderWarningShown == false)
             {
                 _isFolderWarningShown = true;
 
@@ -2344,7 +2344,7 @@ namespace IpCameraViewer.Pages
                     await StopRecordingAsync(_mediaEngine.VideoRecorder);
                 }
 
-                if (_cameraProperties.RecordingMode == Const.RecordingMode.Manual && _buttonVideoRec.IsChecked == true)
+                if (_cameraProperties.RecordingMode == Const.RecordingMode.NONE && _buttonVideoRec.IsChecked == true)
                 {
                     // RecordedCameras is a list of ids each followed by ';', e.g. "3;17;". The
                     // check and removal use the same "id;" token.
@@ -2910,7 +2910,7 @@ namespace IpCameraViewer.Pages
         {
             get
             {
-                return _cameraProperties.IsEnabled && _cameraProperties.RecordingMode == Const.RecordingMode.MotionDetected;
+                return _cameraProperties.IsEnabled && _cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION;
             }
         }
 
@@ -2918,7 +2918,7 @@ namespace IpCameraViewer.Pages
         {
             get
             {
-                return _cameraProperties.RecordingMode == Const.RecordingMode.Manual && !IsViewOnly;
+                return _cameraProperties.RecordingMode == Const.RecordingMode.NONE && !IsViewOnly;
             }
         }
 
@@ -2970,7 +2970,7 @@ namespace IpCameraViewer.Pages
         {
             get
             {
-                return _cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.Youtube && !IsViewOnly;
+                return _cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.OLYMPUS && !IsViewOnly;
             }
         }
 
@@ -2978,7 +2978,7 @@ namespace IpCameraViewer.Pages
         {
             get
             {
-                return _cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.Facebook && !IsViewOnly;
+                return _cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.GARMIN && !IsViewOnly;
             }
         }
 
@@ -2986,7 +2986,7 @@ namespace IpCameraViewer.Pages
         {
             get
             {
-                return _cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.Custom && !IsViewOnly;
+                return _cameraProperties != null && _cameraProperties.CloudType == Const.CloudType.SECOCAM && !IsViewOnly;
             }
         }
 
@@ -2996,11 +2996,11 @@ namespace IpCameraViewer.Pages
             {
                 if (_cameraProperties != null)
                 {
-                    if (_cameraProperties.CloudType == Const.CloudType.Youtube)
+                    if (_cameraProperties.CloudType == Const.CloudType.OLYMPUS)
                         return "#D91E18";
-                    else if (_cameraProperties.CloudType == Const.CloudType.Facebook)
+                    else if (_cameraProperties.CloudType == Const.CloudType.GARMIN)
                         return "#3C5898";
-                    else if (_cameraProperties.CloudType == Const.CloudType.Custom)
+                    else if (_cameraProperties.CloudType == Const.CloudType.SECOCAM)
                         return "#32C5D2";
                 }
                 return "#00000000";
@@ -3013,11 +3013,11 @@ namespace IpCameraViewer.Pages
             {
                 if (_cameraProperties != null)
                 {
-                    if (_cameraProperties.CloudType == Const.CloudType.Youtube)
+                    if (_cameraProperties.CloudType == Const.CloudType.OLYMPUS)
                         return 28;
-                    else if (_cameraProperties.CloudType == Const.CloudType.Facebook)
+                    else if (_cameraProperties.CloudType == Const.CloudType.GARMIN)
                         return 28;
-                    else if (_cameraProperties.CloudType == Const.CloudType.Custom)
+                    else if (_cameraProperties.CloudType == Const.CloudType.SECOCAM)
                         return 32;
                 }
                 return 28;
@@ -3030,11 +3030,11 @@ namespace IpCameraViewer.Pages
             {
                 if (_cameraProperties != null)
                 {
-                    if (_cameraProperties.CloudType == Const.CloudType.Youtube)
+                    if (_cameraProperties.CloudType == Const.CloudType.OLYMPUS)
                         return 45;
-                    else if (_cameraProperties.CloudType == Const.CloudType.Facebook)
+                    else if (_cameraProperties.CloudType == Const.CloudType.GARMIN)
                         return 32;
-                    else if (_cameraProperties.CloudType == Const.CloudType.Custom)
+                    else if (_cameraProperties.CloudType == Const.CloudType.SECOCAM)
                         return 45;
                 }
                 return 28;
@@ -3047,11 +3047,11 @@ namespace IpCameraViewer.Pages
             {
                 if (_cameraProperties != null)
                 {
-                    if (_cameraProperties.CloudType == Const.CloudType.Youtube)
+                    if (_cameraProperties.CloudType == Const.CloudType.OLYMPUS)
                         return 8;
-                    else if (_cameraProperties.CloudType == Const.CloudType.Facebook)
+                    else if (_cameraProperties.CloudType == Const.CloudType.GARMIN)
                         return 4;
-                    else if (_cameraProperties.CloudType == Const.CloudType.Custom)
+                    else if (_cameraProperties.CloudType == Const.CloudType.SECOCAM)
                         return 6;
                 }
                 return 8;
@@ -3064,7 +3064,7 @@ namespace IpCameraViewer.Pages
             {
                 if (_cameraProperties != null)
                 {
-                    if (_cameraProperties.CloudType == Const.CloudType.Facebook)
+                    if (_cameraProperties.CloudType == Const.CloudType.GARMIN)
                         return "Right";
                 }
                 return "Center";
@@ -3140,7 +3140,7 @@ namespace IpCameraViewer.Pages
         {
             get
             {
-                return _cameraProperties != null && _cameraProperties.IsRecordingScheduleSet && (_cameraProperties.RecordingMode == Const.RecordingMode.Scheduler || _cameraProperties.RecordingMode == Const.RecordingMode.MotionDetected);
+                return _cameraProperties != null && _cameraProperties.IsRecordingScheduleSet && (_cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE || _cameraProperties.RecordingMode == Const.RecordingMode.MOTION_DETECTION);
             }
         }
         #endregion

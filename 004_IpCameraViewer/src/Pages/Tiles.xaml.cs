@@ -200,7 +200,7 @@ namespace IpCameraViewer.Pages
 			{
 				foreach (TileControl tile in _listOfTiles.Items)
 				{
-					if (tile.RecordingMode == RecordingMode.Manual)
+					if (tile.RecordingMode == RecordingMode.NONE)
 					{
 						if (!Properties.Settings.Default.RecordedCameras.Contains(tile.CameraId.ToString() + ";"))
 						{
@@ -827,11 +827,11 @@ namespace IpCameraViewer.Pages
 						// none is set. Manual tiles start only with a recorder that is not already
 						// recording, and only when the tile flag, the toolbar switch or the saved
 						// id list asks for it.
-						if (tile.RecordingMode == RecordingMode.Scheduled &&
+						if (tile.RecordingMode == RecordingMode.CONTINUE &&
 							(!cameraProperties.IsRecordingScheduleSet ||
 							 MediaUtils.IsDateTimeAllowed(cameraProperties.RecordingSchedule, DateTime.Now))
 						   ||
-						  tile.RecordingMode == RecordingMode.Manual && recorder != null &&
+						  tile.RecordingMode == RecordingMode.NONE && recorder != null &&
 						 !recorder.IsVideoRecorded && (tile.IsVideoRecordOn || (_buttonRecordSwitch.IsChecked.GetValueOrDefault() || (Properties.Settings.Default.RecordedCameras != null && Properties.Settings.Default.RecordedCameras.Contains(tile.CameraId.ToString() + ";")))))
 						{
 							await tile.StartRecordingAsync();
@@ -1018,11 +1018,11 @@ namespace IpCameraViewer.Pages
 						if ((tile.CameraId == _selectedTile.CameraId && (_mode == UIMode.OneToMany || _mode == UIMode.SlideShow))
 							 || tile.ActualWidth > Const.TILE_SMALL_WIDTH)
 						{
-							tile.QualityMode = QualityMode.Quality;
+							tile.QualityMode = QualityMode.BestQuality;
 						}
 						else
 						{
-							tile.QualityMode = QualityMode.CPU;
+							tile.QualityMode = QualityMode.Performance;
 						}
 					}
 				}
@@ -1374,7 +1374,7 @@ namespace IpCameraViewer.Pages
 				foreach (var item in _listOfTiles.Items)
 				{
 					var tileControl = item as TileControl;
-					if (tileControl != null && tileControl.Visibility == Visibility.Visible && tileControl.IsConnectionEnabled && tileControl.RecordingMode == RecordingMode.Manual)
+					if (tileControl != null && tileControl.Visibility == Visibility.Visible && tileControl.IsConnectionEnabled && tileControl.RecordingMode == RecordingMode.NONE)
 					{
 						c++;
 					}
@@ -2016,7 +2016,7 @@ namespace IpCameraViewer.Pages
 				if ((ParentWindow.StartupOptions.IsUserMode || ParentWindow.StartupOptions.IsViewOnly) &&
 					(!(ParentWindow.StartupOptions.IsVideowall || ParentWindow.StartupOptions.IsOneToMany ||
 					   ParentWindow.StartupOptions.IsSlideShow ||
-					   ApplicationProperties.ThumbsSettings.ViewMode == UIMode.Fullscreen ||
+					   ApplicationProperties.ThumbsSettings.ViewMode == UIMode.Full ||
 					   ApplicationProperties.ThumbsSettings.ViewMode == UIMode.OneToMany) ||
 					 ApplicationProperties.ThumbsSettings.ViewMode == UIMode.SlideShow))
 				{
@@ -2571,7 +2571,7 @@ namespace IpCameraViewer.Pages
 				{
 					var tile = item as TileControl;
 					if (tile != null && tile.Visibility == Visibility.Visible && tile.IsConnectionEnabled &&
-						tile.RecordingMode == RecordingMode.Manual)
+						tile.RecordingMode == RecordingMode.NONE)
 					{
 						if (startRecord)
 						{
