@@ -543,7 +543,7 @@ namespace SelleZa.Bridge.Client
 						response = new TokenResponse
 								   {
 									   InstanceId = ClientId,
-									   Result = RequestResult.IncorrectToken,
+									   Result = RequestResult.IncorrectPassword,
 									   TimeZoneId = TimeZoneInfo.Local.Id
 								   };
 					}
