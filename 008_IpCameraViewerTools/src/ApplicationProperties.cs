@@ -463,8 +463,9 @@ namespace IpCameraViewer.Tools
                 else
                 {
                     // The file exists but Load returned false, so the parsed document is kept and
-                    // the new settings tree is added to it.
+                    // the new settings tree takes the place of its root.
                     xmlConfigurationFile = XDocument.Load(Const.SettingsFilePath);
+                    xmlConfigurationFile.Root?.Remove();
                     xmlConfigurationFile.Add(people);
                 }
             }

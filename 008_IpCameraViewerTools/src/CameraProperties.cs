@@ -1,4 +1,5 @@
 using IPCameraViewer.Tools;
+using IpCameraViewer.Pages;
 using IpCameraViewer.Tools.Static;
 using MediaStreamProcessor;
 using Monitoring;
@@ -205,6 +206,9 @@ namespace IpCameraViewer.Tools
                                     break;
                                 case var s when s?.Trim().ToUpper() == Const.StreamMode.WEBCAM.ToString().ToUpper():
                                     cameraProperties.StreamMode = Const.StreamMode.WEBCAM;
+                                    break;
+                                case var s when Enum.TryParse(s?.Trim(), true, out Const.StreamMode streamMode):
+                                    cameraProperties.StreamMode = streamMode;
                                     break;
                                 default:
                                     cameraProperties.StreamMode = Const.StreamMode.MJPEG;
@@ -1291,7 +1295,7 @@ namespace IpCameraViewer.Tools
                     {
                         IEnumerable<XElement> tempCameraList =
                             from el in ConfigCache.Element(Localization.XML_ROOT_CAMERAS).Elements(Localization.XML_ParameterElementCamera)
-                            orderby (el.Element(Localization.XML_ParameterOrderNum) != null ? int.Parse(el.Element(Localization.XML_ParameterOrderNum).Value) : 32767)
+                            orderby (el.Element(Localization.XML_ParameterOrderNum) != null && int.TryParse(el.Element(Localization.XML_ParameterOrderNum).Value, out int orderNum) ? orderNum : 32767)
                             select el;
 
                         if (tempCameraList != null && tempCameraList.Count() > 0)

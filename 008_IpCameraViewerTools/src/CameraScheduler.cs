@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading.Tasks;
 using ck;
 using Monitoring;
 using Quartz;
@@ -70,12 +71,12 @@ namespace IpCameraViewer.Tools
 				if (cameraProperties.IsRecordingScheduleSet == false)
 					return;
 
-				IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler();
+				IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().GetAwaiter().GetResult();
 				var schedule = cameraProperties.RecordingSchedule;
 				// The shared default scheduler is started only when there is at least one range to
 				// run.
 				if ((schedule != null) && (schedule.Count > 0) && !scheduler.IsStarted)
-					scheduler.Start();
+					scheduler.Start().GetAwaiter().GetResult();
 
 				foreach (var range in schedule)
 				{
@@ -92,7 +93,7 @@ namespace IpCameraViewer.Tools
 					// back under the same keys.
 					onStartData.Add(cw.Bx(), this);
 					onStartData.Add(cw.BY(), new Action(FireStart).Method);
-					var onStartDataMap = new JobDataMap(onStartData);
+					var onStartDataMap = new JobDataMap((IDictionary<string, object>)onStartData);
 					var onStartJob = JobBuilder.Create<JobExecutor>()
 						.WithIdentity(onStartJobName, groupName)
 						.UsingJobData(onStartDataMap)
@@ -106,12 +107,12 @@ namespace IpCameraViewer.Tools
 								.AtHourAndMinuteOnGivenDaysOfWeek(range.TimeFrom.Hours, range.TimeFrom.Minutes, range.DayOfWeek)
 								.WithMisfireHandlingInstructionDoNothing())
 						.Build();
-					scheduler.ScheduleJob(onStartJob, onStart);
+					scheduler.ScheduleJob(onStartJob, onStart).GetAwaiter().GetResult();
 
 					var onEndData = new Dictionary<string, object>();
 					onEndData.Add(cw.Bx(), this);
 					onEndData.Add(cw.BY(), new Action(FireStop).Method);
-					var onEndDataMap = new JobDataMap(onEndData);
+					var onEndDataMap = new JobDataMap((IDictionary<string, object>)onEndData);
 					var onEndJob = JobBuilder.Create<JobExecutor>()
 						.WithIdentity(onEndJobName, groupName)
 						.UsingJobData(onEndDataMap)
@@ -142,7 +143,7 @@ namespace IpCameraViewer.Tools
 								.Build();
 					}
 
-					scheduler.ScheduleJob(onEndJob, onEnd);
+					scheduler.ScheduleJob(onEndJob, onEnd).GetAwaiter().GetResult();
 				}
 			}
 			catch (Exception exc)
@@ -159,11 +160,11 @@ namespace IpCameraViewer.Tools
 		{
 			try
 			{
-				IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler();
-				var jobKeys = scheduler.GetJobKeys(Quartz.Impl.Matchers.GroupMatcher<JobKey>.GroupEquals(cw.BW() + cameraId.ToString()));
+				IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().GetAwaiter().GetResult();
+				var jobKeys = scheduler.GetJobKeys(Quartz.Impl.Matchers.GroupMatcher<JobKey>.GroupEquals(cw.BW() + cameraId.ToString())).GetAwaiter().GetResult();
 				foreach (var jobKey in jobKeys)
 				{
-					scheduler.DeleteJob(jobKey);
+					scheduler.DeleteJob(jobKey).GetAwaiter().GetResult();
 				}
 			}
 			catch (Exception exc)
@@ -216,12 +217,13 @@ namespace IpCameraViewer.Tools
 		/// Calls back into the owning CameraScheduler by reflection, using the method stored when
 		/// the job was built.
 		/// </summary>
-		public void Execute(IJobExecutionContext context)
+		public Task Execute(IJobExecutionContext context)
 		{
 			var dataMap = context.MergedJobDataMap;
 			var owner = (CameraScheduler)dataMap[cw.Bx()];
 			var method = (MethodInfo)dataMap[cw.BY()];
 			method.Invoke(owner, null);
+			return Task.CompletedTask;
 		}
 	}
 }

@@ -82,3 +82,18 @@ namespace IpCameraViewer.Tools
         public const string XML_ROOT_CAMERAS = "Cameras";
     }
 }
+
+namespace IpCameraViewer.Tools
+{
+    public static class Errors
+    {
+        public const string STR_TimeFromCanNotBeBiggerThanTimeToParam = "The start time can not be later than the end time: ";
+        public const string STR_TimeToParamIs = ", end time: ";
+    }
+
+    public static class StringEntries
+    {
+        /// <summary>Day of week, start ticks and end ticks, as TimeRangeInWeekDay parses them back.</summary>
+        public const string Format_K_0_1 = "{0}:{1}/{2}";
+    }
+}

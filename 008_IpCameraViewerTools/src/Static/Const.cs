@@ -81,7 +81,8 @@ namespace IpCameraViewer.Tools.Static
 
         // Recording and archive.
         public const int ARCHIVE_SIZE_UNLIMITED = -1;
-        public const int ARCHIVE_FREE_SIZE = 1;
+        public const int ARCHIVE_FREE_SIZE = 24;
+        public const int FREE_CAMERAS_NUMBER = 4;
         public const int HDD_PERCENT_FREE_VOLUME_ERROR = 2;
         public const int HDD_PERCENT_FREE_VOLUME_WARNING = 10;
         public const int VIDEO_RECORD_MIN_DURATION = 1;
