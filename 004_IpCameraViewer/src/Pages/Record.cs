@@ -36,6 +36,26 @@ namespace IpCameraViewer.Pages
             return _fileInfo.Name;
         }
 
+        /// <summary>
+        /// The video stream's bit rate as ffprobe reports it; 0 when it can't be read.
+        /// </summary>
+        public async Task<int> GetBitRateAsync()
+        {
+            try
+            {
+                using (var ffProcessor = new FFprobeChecker())
+                {
+                    var streamInfo = await ffProcessor.GetVideoInfoAsync(FilePath);
+                    return streamInfo?.BitRate ?? 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex);
+                return 0;
+            }
+        }
+
         #region Properties
 
         public TimeSpan DurationTimeSpan
