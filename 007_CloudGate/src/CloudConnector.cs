@@ -562,10 +562,7 @@ namespace CloudGate
                                 CreateNoWindow = true,
                                 UseShellExecute = false,
                                 RedirectStandardOutput = true,
-                                WindowStyle = ProcessWindowStyle.Hidden,
-                                UserName = null,
-                                Password = null,
-                                Domain = null
+                                WindowStyle = ProcessWindowStyle.Hidden
                             };
 
                         proc = Process.Start(procStartInfo);

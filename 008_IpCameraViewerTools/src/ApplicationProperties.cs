@@ -440,7 +440,7 @@ namespace IpCameraViewer.Tools
                             new XElement(Const.XML_KEY_REMOTE_ACCESS_SETTINGS,
                                     new XAttribute(Const.XML_KEY_REMOTE_ACCESS_SETTINGS_ALLOW, RemoteAccessSettings.IsRemoteAccessAllowed.NullToString()),
                                     new XAttribute(Const.XML_KEY_REMOTE_ACCESS_SETTINGS_AUTH_REQUIRED, (RemoteAccessSettings.IsAuthRequired == true && !string.IsNullOrEmpty(RemoteAccessSettings.AuthToken)).NullToString()),
-                                    new XAttribute(Const.XML_KEY_REMOTE_ACCESS_SETTINGS_AUTH_TOKEN, RemoteAccessSettings.AuthToken.Obfuscate(DataProtectionScope.CurrentUser))),
+                                    new XAttribute(Const.XML_KEY_REMOTE_ACCESS_SETTINGS_AUTH_TOKEN, RemoteAccessSettings.AuthToken.Obfuscate(DataProtectionScope.CurrentUser).NullToString())),
                              new XElement(Const.XML_KEY_ADVANCED_SETTINGS,
                                     new XAttribute(Const.XML_KEY_ADVANCED_SETTINGS_VIDEO_CONVERSION, AdvancedSettings.VideoConversion.NullToString()),
                                     new XAttribute(Const.XML_KEY_ADVANCED_SETTINGS_MAGNIFIER_LIVEVIEW, AdvancedSettings.MagnifierLiveView.NullToString()),

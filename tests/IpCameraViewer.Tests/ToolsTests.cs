@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Xml.Linq;
+using IpCameraViewer.Tools;
+using IpCameraViewer.Tools.Static;
+using Xunit;
+
+namespace IpCameraViewer.Tests
+{
+    public class ToolsTests
+    {
+        [Fact]
+        public void ApplicationSettingsAreSavedAndLoadedBack()
+        {
+            ApplicationProperties.MainScreenSettings.TileWidth = 480;
+            ApplicationProperties.ThumbsSettings.ViewMode_asString = "VideoWall";
+            ApplicationProperties.AdvancedSettings.SystemTrayOnClose = true;
+            ApplicationProperties.Save();
+            // A second save over the existing file keeps one root element.
+            ApplicationProperties.Save();
+
+            ApplicationProperties.MainScreenSettings.TileWidth = null;
+            ApplicationProperties.ThumbsSettings.ViewMode_asString = null;
+            ApplicationProperties.AdvancedSettings.SystemTrayOnClose = null;
+            bool loaded = (bool)typeof(ApplicationProperties).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+            Assert.True(loaded);
+            Assert.Single(XDocument.Load(Const.SettingsFilePath).Elements());
+            Assert.Equal(480, ApplicationProperties.MainScreenSettings.TileWidth);
+            Assert.Equal("VideoWall", ApplicationProperties.ThumbsSettings.ViewMode_asString);
+            Assert.True(ApplicationProperties.AdvancedSettings.SystemTrayOnClose);
+        }
+
+        [Fact]
+        public void LicenceKeysAreRefusedAndTheFreeEditionLimitsCameras()
+        {
+            const string key = "ABCDE-FGHIJ-KLMNO-PQRST";
+
+            Assert.False(MediaUtils.IsTestValid(key));
+            Assert.True(MediaUtils.IsTestExpired(key));
+            Assert.Equal(Const.LicenseEdition.Free, MediaUtils.GetLicenseEdition(key));
+            Assert.Equal(Const.LicenseEdition.Free, MediaUtils.GetLicenseEdition(null));
+            Assert.True(MediaUtils.GetAllowedNumberOfCameras(Const.LicenseEdition.Free) < MediaUtils.GetAllowedNumberOfCameras(Const.LicenseEdition.Arrow));
+            Assert.Equal(Const.ARCHIVE_FREE_SIZE, MediaUtils.GetDefaultArchiveSize(Const.LicenseEdition.Free));
+            Assert.Equal(Const.ARCHIVE_SIZE_UNLIMITED, MediaUtils.GetDefaultArchiveSize(Const.LicenseEdition.Arrow));
+        }
+
+        [Fact]
+        public void RecordingWindowSurvivesItsSavedFormAndBoundsTheAllowedTimes()
+        {
+            var schedule = new List<TimeRangeInWeekDay>
+            {
+                new TimeRangeInWeekDay(DayOfWeek.Monday, TimeSpan.FromHours(9), TimeSpan.FromHours(17)),
+                new TimeRangeInWeekDay(DayOfWeek.Saturday, TimeSpan.FromHours(10), new TimeSpan(23, 59, 0)),
+            };
+
+            // CameraProperties stores the schedule as this text and reads each range back from it.
+            var reloaded = new List<TimeRangeInWeekDay>();
+            foreach (string range in MediaUtils.ToCustomString(schedule).Split(';'))
+            {
+                reloaded.Add(new TimeRangeInWeekDay(range));
+            }
+
+            var monday = new DateTime(2026, 12, 14);
+            Assert.True(MediaUtils.IsDateTimeAllowed(reloaded, monday.AddHours(9)));
+            Assert.True(MediaUtils.IsDateTimeAllowed(reloaded, monday.AddHours(17)));
+            Assert.False(MediaUtils.IsDateTimeAllowed(reloaded, monday.AddHours(17).AddMinutes(1)));
+            Assert.False(MediaUtils.IsDateTimeAllowed(reloaded, monday.AddDays(1).AddHours(12)));
+            Assert.True(MediaUtils.IsDateTimeAllowed(reloaded, monday.AddDays(5).AddHours(23).AddMinutes(30)));
+            Assert.Throws<ArgumentException>(() => new TimeRangeInWeekDay(DayOfWeek.Monday, TimeSpan.FromHours(18), TimeSpan.FromHours(9)));
+        }
+    }
+}
