@@ -515,6 +515,7 @@ namespace IpCameraViewer
 
             MakeFlyoutBarSolid();
             _scrollViewerGeneralSettings.ScrollToVerticalOffset(0);
+            FlyoutsStatusChanged?.Invoke(sender, e);
         }
 
         public bool IsSettingsFlyoutOpen
@@ -649,6 +650,7 @@ namespace IpCameraViewer
             }
 
             _scrollViewerCameraSettings.ScrollToVerticalOffset(0);
+            FlyoutsStatusChanged?.Invoke(sender, e);
         }
 
         private async void FlyoutCameraSettingsSave_Click(object sender, RoutedEventArgs e)

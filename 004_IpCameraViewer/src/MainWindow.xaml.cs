@@ -107,6 +107,7 @@ namespace IpCameraViewer
         public EventHandler MotionAreaChanged;
         public EventHandler CameraConnectionPropertiesChanged;
         public EventHandler<SwitchBarsEventArgs> SwitchToolbarVisibility;
+        public RoutedEventHandler FlyoutsStatusChanged;
 
         #endregion
 
