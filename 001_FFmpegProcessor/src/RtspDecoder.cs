@@ -101,13 +101,13 @@ namespace FFmpegProcessor
             string command = " -loglevel quiet {0} {2} {3} -err_detect ignore_err -rtbufsize 50M -thread_queue_size 10240 -nostdin -hwaccel {10} " +
                              "-fflags +genpts+igndts {13} -analyzeduration 10000000 -probesize 10000000 -flags low_delay -i \"{4}\"  " +
                              "{1} -c:v {11} -map 0:v -map 0:a? -tune zerolatency -preset ultrafast {5}{6}{7}{8}{9} " +
-                             "-max_muxing_queue_size 4096 -copyinkf -y -f mpegts \\\\.\\pipe\\" + PipedFrames.PipeName;
+                             "-max_muxing_queue_size 4096 -copyinkf -y -f mpegts " + Utils.PipeAddress(PipedFrames.PipeName);
 
             // Second output from the same input: audio only, as mp3 into its own pipe.
             if (IsSoundEnabled)
             {
                 command = command + " -vn -f mp3 -codec:a libmp3lame -map 0:a? -q:a " + playingAudioQscale.ToString() +
-                                    " -max_muxing_queue_size 4096 -tune zerolatency -y \\\\.\\pipe\\" + PipedSound.PipeName;
+                                    " -max_muxing_queue_size 4096 -tune zerolatency -y " + Utils.PipeAddress(PipedSound.PipeName);
             }
 
             if (!string.IsNullOrEmpty(_streamToCloudUrl))

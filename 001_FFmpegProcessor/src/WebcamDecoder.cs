@@ -88,14 +88,14 @@ namespace FFmpegProcessor
             {
                 // Removes the webcam prefix everywhere in the string, not only at the start,
                 // leaving the bare device name for dshow.
-                streamPath = streamPath.Replace(Constants.WEBCAMERA_PATH_PREFIX, string.Empty);
+                streamPath = streamPath.Replace(IpCameraViewer.Tools.Static.Const.WEBCAMERA_PATH_PREFIX, string.Empty);
             }
 
             // Format slots: {0} silent audio, {1} device, {2}-{4} empty, {5} pipe and cloud
             // filter, {6} hwaccel, {7} audio device, {8} remote-viewer filter.
             string command = " -loglevel quiet -err_detect ignore_err -nostdin -hwaccel {6} -rtbufsize 50M -thread_queue_size 10240 -f dshow -fflags +genpts+igndts -flags low_delay -i video=\"{1}\"{7} " +
                              "{0} -c:v h264 -pix_fmt yuv420p -c:a aac -ar 44100 -b:a 128k -tune zerolatency -preset ultrafast {2}{3}{4}{5} " +
-                             "-copyinkf -y -f mpegts -force_key_frames \"00:00:00\" -g 15 -movflags +faststart+frag_keyframe -map 0:v -map 0:a? \\\\.\\pipe\\" + PipedFrames.PipeName;
+                             "-copyinkf -y -f mpegts -force_key_frames \"00:00:00\" -g 15 -movflags +faststart+frag_keyframe -map 0:v -map 0:a? " + Utils.PipeAddress(PipedFrames.PipeName);
 
             if (!string.IsNullOrEmpty(_streamToCloudUrl))
             {

@@ -581,7 +581,7 @@ namespace IpCameraViewer
 
                     // Polls every 100 ms until every created pipe has left the None state,
                     // cancellation is requested, or PIPE_WAITING_TIMEOUT milliseconds pass.
-                    while (pipedFramesHandler.State == PipedFramesHandler.PipeState.None ||
+                    while (pipedFramesHandler.State == PipedFramesHandler.PipeState.Inited ||
                            (pipedSoundPlayer != null && pipedSoundPlayer.State == PipedSoundPlayer.PipeState.None))
                     {
                         if (bgwSender.CancellationPending)

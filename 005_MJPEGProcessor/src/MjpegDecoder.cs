@@ -78,7 +78,7 @@ namespace MJPEGProcessor
                 "-y -f mpegts " +
                 "-movflags +faststart+frag_keyframe " +
                 "-map 0:v -force_key_frames \"expr:eq(n,0)\" " +
-                @"\\.\pipe\" + PipedFrames.PipeName;
+                Utils.PipeAddress(PipedFrames.PipeName);
 
             if (!string.IsNullOrEmpty(_streamToCloudUrl))
             {

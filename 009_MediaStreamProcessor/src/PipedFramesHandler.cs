@@ -14,7 +14,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Utils;
+using static MediaStreamProcessor.Utils;
 
 namespace MediaStreamProcessor
 {
@@ -489,7 +489,7 @@ namespace MediaStreamProcessor
         {
             try
             {
-                string url = @"\\.\pipe\" + pipeOutName;
+                string url = Utils.PipeAddress(pipeOutName);
 
                 using (var vsd = new VideoStreamDecoder())
                 {
@@ -623,10 +623,29 @@ namespace MediaStreamProcessor
                 Destroy();
                 Monitoring.Logger.Error(e);
             }
+            catch (NotSupportedException e)
+            {
+                // FFmpeg.AutoGen found no FFmpeg 7.1 libraries: no frames, but the bytes still go
+                // to BytesReceived and the recorder while something reads the out pipe.
+                Monitoring.Logger.Error(e);
+                DrainOutPipe(pipeOutName);
+            }
             catch (Exception e)
             {
                 Destroy();
                 Monitoring.Logger.Error(e);
+            }
+        }
+
+        void DrainOutPipe(string pipeOutName)
+        {
+            using (var pipe = new NamedPipeClientStream(".", pipeOutName, PipeDirection.In))
+            {
+                pipe.Connect(Utils.NetConnectionTimeout);
+                var buffer = new byte[64 * 1024];
+                while (!_cancellationTokenSource.Token.IsCancellationRequested && pipe.Read(buffer, 0, buffer.Length) > 0)
+                {
+                }
             }
         }
 
@@ -795,9 +814,7 @@ namespace MediaStreamProcessor
 
         void VideoRecorder_Error(object sender, System.IO.ErrorEventArgs e)
         {
-            // The recorder's error is not forwarded as it is: sender is cast to Exception, so a
-            // sender that is not an exception arrives as null.
-            ShowError(sender as Exception);
+            ShowError(e.GetException());
         }
 
         void ShowError(Exception error)

@@ -9,10 +9,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.IO;
-using Monitoring.Tools;
 using IpCameraViewer.Tools.Static;
 using System.Windows.Media.Media3D;
-using System.Runtime.Remoting.Contexts;
 using System.Security.Policy;
 
 namespace MediaStreamProcessor
@@ -328,8 +326,8 @@ namespace MediaStreamProcessor
                             var calibration = _pipedFramesHandler.PtsCalibration;
                             // Converts the PTS to wall-clock time: the offset from the calibrated
                             // stream start PTS is added to the clock time recorded for that start.
-                            double secondsFromStream = Utils.PtsToSeconds(pts - calibration.streamStartTime);
-                            startPts = calibration.clockStartTime.AddSeconds(secondsFromStream);
+                            double secondsFromStream = Utils.PtsToSeconds(pts - calibration.Pts);
+                            startPts = calibration.PtsTime.AddSeconds(secondsFromStream);
                             ptrFound = true;
                         }
                     }
@@ -365,8 +363,8 @@ namespace MediaStreamProcessor
                             if (pts != -1)
                             {
                                 var calibration = _pipedFramesHandler.PtsCalibration;
-                                double secondsFromStream = Utils.PtsToSeconds(pts - calibration.streamStartTime);
-                                startPts = calibration.clockStartTime.AddSeconds(secondsFromStream);
+                                double secondsFromStream = Utils.PtsToSeconds(pts - calibration.Pts);
+                                startPts = calibration.PtsTime.AddSeconds(secondsFromStream);
                                 ptrFound = true;
                             }
                         }
@@ -535,8 +533,8 @@ namespace MediaStreamProcessor
                         if (pts != -1)
                         {
                             var calibration = _pipedFramesHandler.PtsCalibration;
-                            double secondsFromStream = Utils.PtsToSeconds(pts - calibration.streamStartTime);
-                            resultTime = calibration.clockStartTime.AddSeconds(secondsFromStream);
+                            double secondsFromStream = Utils.PtsToSeconds(pts - calibration.Pts);
+                            resultTime = calibration.PtsTime.AddSeconds(secondsFromStream);
                         }
                     }
                     catch (Exception exc)
@@ -553,8 +551,8 @@ namespace MediaStreamProcessor
                         if (pts != -1)
                         {
                             var calibration = _pipedFramesHandler.PtsCalibration;
-                            double secondsFromStream = Utils.PtsToSeconds(pts - calibration.streamStartTime);
-                            resultTime = calibration.clockStartTime.AddSeconds(secondsFromStream);
+                            double secondsFromStream = Utils.PtsToSeconds(pts - calibration.Pts);
+                            resultTime = calibration.PtsTime.AddSeconds(secondsFromStream);
                         }
                     }
                     

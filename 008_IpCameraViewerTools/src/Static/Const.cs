@@ -76,7 +76,7 @@ namespace IpCameraViewer.Tools.Static
         public const int CONNECTIONS_ONE_TIME_SEARCH = 10;
         public const int PORTS_ONE_TIME_SEARCH = 10;
         public static readonly int[] PORTS_TRY_SCAN_ORDERED = { 80, 554, 8080, 8000, 8081, 81, 88, 8554, 5544, 1935, 443, 8888, 9000, 10554 };
-        public const string WEBCAMERA_PATH_PREFIX = "webcamera://";
+        public const string WEBCAMERA_PATH_PREFIX = "webcam://";
         public const string UrlWithAuthRegex = @"^(?<begin>[a-zA-Z][a-zA-Z0-9+.-]*://)(?:(?<login>[^:@/]*)(?::(?<password>[^@/]*))?@)?(?<end>.*)$";
 
         // Recording and archive.
