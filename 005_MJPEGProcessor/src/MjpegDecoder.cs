@@ -160,6 +160,8 @@ namespace MJPEGProcessor
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(uri);
+                // On .NET the response stream has no ReadTimeout: the request bounds each read.
+                request.ReadWriteTimeout = Utils.NetConnectionTimeout;
 
 
                 request.Proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
@@ -207,8 +209,6 @@ namespace MJPEGProcessor
 
                 using (var stream = resp.GetResponseStream())
                 {
-                    stream.ReadTimeout = Utils.NetConnectionTimeout;
-
                     using (var binaryReader = new BinaryReader(stream))
                     {
                         // Scans up to 173 reads of 200 KB each; every read is bounded by the
