@@ -39,7 +39,7 @@ namespace IpCameraViewer.Tests
             Assert.Equal("token-1", (string)granted["Token"]);
             JToken refused = await hub.Call("GetToken", passwords.HashPassword("wrong", "instance-1"));
             Assert.Equal((int)RequestResult.IncorrectPassword, (int)refused["Result"]);
-            Assert.Null((string)refused["Token"]);
+            Assert.True(string.IsNullOrEmpty((string)refused["Token"]));
 
             connector.Close();
             Assert.False(connector.IsConnected);

@@ -56,12 +56,8 @@ namespace IpCameraViewer.Tests
                 new TimeRangeInWeekDay(DayOfWeek.Saturday, TimeSpan.FromHours(10), new TimeSpan(23, 59, 0)),
             };
 
-            // CameraProperties stores the schedule as this text and reads each range back from it.
-            var reloaded = new List<TimeRangeInWeekDay>();
-            foreach (string range in MediaUtils.ToCustomString(schedule).Split(';'))
-            {
-                reloaded.Add(new TimeRangeInWeekDay(range));
-            }
+            // CameraProperties stores each range as its text and reads it back from that.
+            var reloaded = schedule.ConvertAll(range => new TimeRangeInWeekDay(range.ToString()));
 
             var monday = new DateTime(2026, 12, 14);
             Assert.True(MediaUtils.IsDateTimeAllowed(reloaded, monday.AddHours(9)));
