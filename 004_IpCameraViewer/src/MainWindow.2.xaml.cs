@@ -25,7 +25,6 @@ using Monitoring;
 using AutoUpdater = AutoUpdaterDotNET.AutoUpdater;
 using MessageBox = System.Windows.MessageBox;
 using Xceed.Wpf.Toolkit;
-using IpCameraViewer.Windows;
 using CloudGate;
 using System.Windows.Input;
 using static IpCameraViewer.Tools.MediaUtils;

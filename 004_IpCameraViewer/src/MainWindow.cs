@@ -1,4 +1,3 @@
-using IpCameraProcessor;
 using MediaStreamProcessor;
 using Monitoring;
 using MahApps.Metro.Controls;
@@ -19,7 +18,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using CloudGate;
 using IpCameraViewer.Pages;
-using IpCameraViewer.Setup;
 using IpCameraViewer.Tools;
 using IpCameraViewer.Tools.Static;
 

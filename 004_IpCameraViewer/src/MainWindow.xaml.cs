@@ -1,12 +1,10 @@
 using AudioProcessor;
 using AutoUpdaterDotNET;
 using CloudGate;
-using FFProcessor;
 using IpCameraViewer.Control;
 using IpCameraViewer.Properties;
 using IpCameraViewer.Tools;
 using IpCameraViewer.Tools.Static;
-using IpCameraViewer.Windows;
 using MediaStreamProcessor;
 using Microsoft.Win32;
 using Monitoring;
@@ -396,39 +394,6 @@ namespace IpCameraViewer
             }
         }
         
-        private void RestartActiveStreams()
-        {
-            try
-            {
-                if(Application.Current == null || _mainFrame == null) return;
-                
-                // The restart is queued on the dispatcher. Only MainPage and VideoPage content
-                // gets restarted; any other page is left as it is.
-                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    try
-                    {
-                        var currentPage = _mainFrame.Content;
-                        if(currentPage is MainPage mainPage)
-                        {
-                            mainPage.RestartStreamsAfterResume();
-                        }
-                        else if(currentPage is VideoPage videoPage)
-                        {
-                            videoPage.RestartStreamsAfterResume();
-                        }
-                    }
-                    catch(Exception ex)
-                    {
-                        Logger.Error(ex);
-                    }
-                }));
-            }
-            catch(Exception ex)
-            {
-                Logger.Error(ex);
-            }
-        }
 
         private void SystemEvents_SessionEnded(object sender, SessionEndedEventArgs e)
         {
