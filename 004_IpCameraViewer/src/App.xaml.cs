@@ -204,7 +204,7 @@ namespace IpCameraViewer
 			{
 				try
 				{
-					Process.Start("AnyCam.exe");
+					Process.Start("IpCameraViewer.exe");
 				}
 				catch (Exception exc)
 				{
@@ -287,7 +287,7 @@ namespace IpCameraViewer
 
 			#line default
 			#line hidden
-			System.Uri resourceLocater = new System.Uri("/AnyCam;component/app.xaml", System.UriKind.Relative);
+			System.Uri resourceLocater = new System.Uri("/IpCameraViewer;component/app.xaml", System.UriKind.Relative);
 
 			#line 1 "..\..\App.xaml"
 			System.Windows.Application.LoadComponent(this, resourceLocater);
