@@ -172,7 +172,7 @@ namespace IpCameraViewer
             switch (LicenseEdition)
             {
                 case Const.LicenseEdition.Free:
-                    Title += " — " + Resources.MainWindow_FreeVersion_Title;
+                    Title += " — " + Properties.Resources.MainWindow_FreeVersion_Title;
                     _btnActivation.Visibility = Visibility.Visible;
                     _btnBuy.Visibility = Visibility.Visible;
                     break;
@@ -209,13 +209,13 @@ namespace IpCameraViewer
             {
                 if (args.IsUpdateAvailable)
                 {
-                    _textblockCheckForUpdatesMessage.Text = string.Format(Resources.MainWindow_AppUpdateNewVersion_Message, args.CurrentVersion);
+                    _textblockCheckForUpdatesMessage.Text = string.Format(Properties.Resources.MainWindow_AppUpdateNewVersion_Message, args.CurrentVersion);
                     _buttonDownloadUpdate.Visibility = Visibility.Visible;
                     _viewboxCheckForUpdates.Width = 220;
                 }
                 else
                 {
-                    _textblockCheckForUpdatesMessage.Text = string.Format(Resources.MainWindow_AppUpdateNoVersion_Message, VersionNoBitness);
+                    _textblockCheckForUpdatesMessage.Text = string.Format(Properties.Resources.MainWindow_AppUpdateNoVersion_Message, VersionNoBitness);
                     _buttonDownloadUpdate.Visibility = Visibility.Collapsed;
                     _viewboxCheckForUpdates.Width = 410;
                 }
@@ -226,7 +226,7 @@ namespace IpCameraViewer
 
                 if (args.Error is WebException)
                 {
-                    _textblockCheckForUpdatesMessage.Text = Resources.MainWindow_AppUpdateNoConnection_Message;
+                    _textblockCheckForUpdatesMessage.Text = Properties.Resources.MainWindow_AppUpdateNoConnection_Message;
                 }
                 else
                 {
@@ -482,12 +482,12 @@ namespace IpCameraViewer
         {
             Logger.Error("MainWindow Error (shown to the user): " + msg);
 
-            ShowMessageAsync(Resources.Message_ErrorTitle, msg, goToMain);
+            ShowMessageAsync(Properties.Resources.Message_ErrorTitle, msg, goToMain);
         }
 
         public void ShowWarning(string msg)
         {
-            ShowMessageAsync(Resources.Message_WarningTitle, msg, false);
+            ShowMessageAsync(Properties.Resources.Message_WarningTitle, msg, false);
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace IpCameraViewer
                 {
                     return Application.Current == null ? MessageDialogResult.Canceled : Application.Current.Dispatcher.Invoke(() =>
                     {
-                        return ShowDialogSync(title, msg, Resources.Common_Yes, Resources.Common_No);
+                        return ShowDialogSync(title, msg, Properties.Resources.Common_Yes, Properties.Resources.Common_No);
                     }, DispatcherPriority.Send);
                 });
             }
@@ -653,7 +653,7 @@ namespace IpCameraViewer
         {
             _flyoutCameraSettings.IsOpen = false;
 
-            bool res = await ActivationDialog(Resources.MainWindow_LicenseKey_Title);
+            bool res = await ActivationDialog(Properties.Resources.MainWindow_LicenseKey_Title);
 
             if (res)
             {
@@ -663,7 +663,7 @@ namespace IpCameraViewer
 
         public async Task<bool> ActivationDialog(string title, string message = null)
         {
-            string licCode = await ShowInputDialog(title, message ?? Resources.MainWindow_LicenseKey_Message);
+            string licCode = await ShowInputDialog(title, message ?? Properties.Resources.MainWindow_LicenseKey_Message);
 
             if (string.IsNullOrEmpty(licCode))
             {
@@ -682,7 +682,7 @@ namespace IpCameraViewer
 
                 // The success message is queued before the key is saved; a failure while saving is
                 // only logged.
-                ShowMessageAsync(Resources.Message_SuccessTitle, string.Format(Resources.Message_EditionActivated, LicenseEdition), false);
+                ShowMessageAsync(Properties.Resources.Message_SuccessTitle, string.Format(Properties.Resources.Message_EditionActivated, LicenseEdition), false);
 
                 try
                 {
@@ -723,7 +723,7 @@ namespace IpCameraViewer
             }
             else
             {
-                ShowMessageAsync(Resources.Message_ErrorTitle, Resources.Message_InvalidLicenseKey, false);
+                ShowMessageAsync(Properties.Resources.Message_ErrorTitle, Properties.Resources.Message_InvalidLicenseKey, false);
             }
 
             return false;
@@ -744,7 +744,7 @@ namespace IpCameraViewer
         {
             try
             {
-                string helpPageUrl = Resources.MainWindow_HelpPage_Url;
+                string helpPageUrl = Properties.Resources.MainWindow_HelpPage_Url;
                 Process.Start(helpPageUrl);
             }
             catch (Exception x)
@@ -761,9 +761,9 @@ namespace IpCameraViewer
 
             if (LicenseEdition == Const.LicenseEdition.Free)
             {
-                licenseMode = Resources.MainWindow_FreeVersion_Title;
-                negativeButtonText = "   " + Resources.MainWindow_Purchase_Button + " ➔    ";
-                navigateUrl = Resources.General_PurchasePage_Url;
+                licenseMode = Properties.Resources.MainWindow_FreeVersion_Title;
+                negativeButtonText = "   " + Properties.Resources.MainWindow_Purchase_Button + " ➔    ";
+                navigateUrl = Properties.Resources.General_PurchasePage_Url;
             }
             else
             {
@@ -774,14 +774,14 @@ namespace IpCameraViewer
                     // least five characters, or Substring throws.
                     licenseMode += " (XXXXX-XXXXX-XXXXX-" + LicenseCode.Substring(LicenseCode.Length - 5) + ")";
                 }
-                negativeButtonText = "   " + Resources.MainWindow_ChangeKey_Button + "    ";
+                negativeButtonText = "   " + Properties.Resources.MainWindow_ChangeKey_Button + "    ";
             }
 
-            var settings = new MetroDialogSettings { AnimateShow = false, AnimateHide = false, ColorScheme = MetroDialogColorScheme.Accented, AffirmativeButtonText = "Ok", NegativeButtonText = negativeButtonText, DefaultButtonFocus = MessageDialogResult.Affirmative, FirstAuxiliaryButtonText = "   " + Resources.MainWindow_LogsConfig_Button + "    " };
+            var settings = new MetroDialogSettings { AnimateShow = false, AnimateHide = false, ColorScheme = MetroDialogColorScheme.Accented, AffirmativeButtonText = "Ok", NegativeButtonText = negativeButtonText, DefaultButtonFocus = MessageDialogResult.Affirmative, FirstAuxiliaryButtonText = "   " + Properties.Resources.MainWindow_LogsConfig_Button + "    " };
 
             DialogOpened();
 
-            var result = await DialogManager.ShowMessageAsync(this, Resources.MainWindow_AboutRenteFen_Title, string.Format(Resources.MainWindow_AboutRenteFen_Message, Version, licenseMode, "https://www.camera-vendor.example"), MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary, settings);
+            var result = await DialogManager.ShowMessageAsync(this, Properties.Resources.MainWindow_AboutAnyCam_Title, string.Format(Properties.Resources.MainWindow_AboutAnyCam_Message, Version, licenseMode, "https://www.camera-vendor.example"), MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary, settings);
 
             DialogClosed();
 
@@ -1038,7 +1038,7 @@ namespace IpCameraViewer
                 Application.Current?.Dispatcher.Invoke(()
                 =>
                 {
-                    System.Diagnostics.Process.Start(Resources.General_PurchasePage_Url);
+                    System.Diagnostics.Process.Start(Properties.Resources.General_PurchasePage_Url);
                 }, DispatcherPriority.Send);
             }
             catch (Exception ex)

@@ -167,10 +167,10 @@ namespace IpCameraViewer
 			}
 			try
 			{   /* cancel scheduler */
-				IScheduler quartzScheduler = StdSchedulerFactory.GetDefaultScheduler();
+				IScheduler quartzScheduler = StdSchedulerFactory.GetDefaultScheduler().GetAwaiter().GetResult();
 				if (quartzScheduler != null && !quartzScheduler.IsShutdown)
 				{
-					quartzScheduler.Shutdown();
+					quartzScheduler.Shutdown().GetAwaiter().GetResult();
 				}
 			}
 			catch (Exception ex)
@@ -287,8 +287,8 @@ namespace IpCameraViewer
 					if (ViewMode != WindowMode.FullScreen)
 					{
 						if ((this.ShowTitleBar &&
-							 (_currentFrame.Item1 == Const.Frames.Content ||
-							  _currentFrame.Item1 == Const.Frames.Login)))
+							 (_currentFrame.Item1 == Const.Frames.Tiles ||
+							  _currentFrame.Item1 == Const.Frames.AddCamera)))
 						{
 							ShowTitle(false);
 						}

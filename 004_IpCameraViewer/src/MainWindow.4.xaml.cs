@@ -263,7 +263,7 @@ namespace IpCameraViewer
                 {
                     TryConnectCloudIfNeeded(true);
 
-                    await Task.Run(() => UpdateRemoteLiveView(reconnectCloud: true));
+                    await Task.Run(() => UpdateRemoteLiveView(true));
                 }
                 else if (needDisconnectCloud && MediaUtils.IsConnectedToInternet())
                 {
@@ -738,7 +738,7 @@ namespace IpCameraViewer
                     {
                         // Cloud settings reload the page only when an address frame is showing.
                         // _currentFrame is used here without the null check applied below.
-                        needReloadPage |= _currentFrame.Item1 == Const.Frames.AddressFrame || _currentFrame.Item1 == Const.Frames.AddressLiveViewFrame;
+                        needReloadPage |= _currentFrame.Item1 == Const.Frames.LiveView || _currentFrame.Item1 == Const.Frames.LiveView;
                         needReloadDecoder |= true;
                     }
                 }
@@ -750,9 +750,9 @@ namespace IpCameraViewer
                     // Only configuration and address frames are reloaded; other frames pick up
                     // changes through SettingsChanged.
                     if (_currentFrame != null && (
-                                _currentFrame.Item1 == Const.Frames.ConfigurationFrame ||
-                                _currentFrame.Item1 == Const.Frames.AddressFrame ||
-                                _currentFrame.Item1 == Const.Frames.AddressLiveViewFrame))
+                                _currentFrame.Item1 == Const.Frames.Tiles ||
+                                _currentFrame.Item1 == Const.Frames.LiveView ||
+                                _currentFrame.Item1 == Const.Frames.LiveView))
                     {
                         frameToReload = _currentFrame;
                     }
@@ -778,9 +778,8 @@ namespace IpCameraViewer
 
             if (frameToReload != null)
             {
-                // Not awaited, so the save returns before the reload. The 200 ms delays give the
-                // flyout time to close and then let the frame switch settle before players are
-                // notified.
+                // Not awaited, so the save returns before the reload. The 200 ms delay gives the
+                // flyout time to close; the page is then made again with the new settings.
                 Task.Run(async () =>
                 {
                     await Task.Delay(200);
@@ -789,30 +788,13 @@ namespace IpCameraViewer
                     {
                         try
                         {
-                            // For camera frames, a callback re-applies the then-current frame with
-                            // the serving frame, so the page is rebuilt with the new settings.
-                            if (frameToReload.Item2 is CameraProperties cameraProperties)
-                            {
-                                SwitchFrame(frameToReload.Item1,
-                                    new Tuple<object, SwitchFrameCallback>(cameraProperties,
-                                        new SwitchFrameCallback(delegate(Frame servingFrame)
-                                        {
-                                            SwitchFrame(_currentFrame.Item1, _currentFrame.Item2,
-                                                servingFrame);
-                                        })));
-                                return;
-                            }
-
-                            SwitchFrame(frameToReload.Item1, frameToReload.Item2);
+                            ChangeFrame(frameToReload.Item1, frameToReload.Item2);
                         }
                         catch (Exception exc)
                         {
                             Monitoring.Logger.Error(exc);
                         }
                     }));
-
-                    await Task.Delay(200);
-                    _ipCameraPlayerManager.SettingsChanged();
                 });
             }
 

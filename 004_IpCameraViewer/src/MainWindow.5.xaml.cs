@@ -90,7 +90,7 @@ namespace IpCameraViewer
 
         private void MakeFlyoutBarTransparent()
         {
-            if (_currentFrame != null && _currentFrame.Item1 == Frames.VW && _flyoutSettings.Opacity == 1D)
+            if (_currentFrame != null && _currentFrame.Item1 == Frames.Tiles && _flyoutSettings.Opacity == 1D)
             {
                 MediaUtils.AnimateUIElementOpacity(_flyoutSettings, 1D, 0.8, TimeSpan.FromMilliseconds(400));
             }

@@ -343,7 +343,7 @@ namespace IpCameraViewer
                     // than the record duration is left alone, because it may still be in the
                     // middle of recording. On other frames, or while closing, every file is
                     // processed.
-                    if (_currentFrame.Item1 == Const.Frames.Viewer || _currentFrame.Item1 == Const.Frames.Tiles)
+                    if (_currentFrame.Item1 == Const.Frames.LiveView || _currentFrame.Item1 == Const.Frames.Tiles)
                     {
                         if (!_isClosing
                             && !_listVideoClosed.Contains(fileInfo.Name)
@@ -463,14 +463,14 @@ namespace IpCameraViewer
 
                 if ((DateTime.Now - IdleSinceDateTime).TotalSeconds >= Const.IDLE_REDIRECT_DELAY)
                 {
-                    if ((_currentFrame.Item1 == Const.Frames.Devices || _currentFrame.Item1 == Const.Frames.Camera)
+                    if ((_currentFrame.Item1 == Const.Frames.AddCamera || _currentFrame.Item1 == Const.Frames.Tiles)
                         && AreAnyCamerasAutomaticallyRecorder)
                     {
                         var page = ChangeFrame(Const.Frames.Tiles);
                         var pageTiles = (Tiles)page;
                         pageTiles.UIMode = Const.UIMode.Tiles;
                     }
-                    else if (_currentFrame.Item1 == Const.Frames.Viewer && CamerasAutomaticallyRecorder != null && CamerasAutomaticallyRecorder.Count > 0)
+                    else if (_currentFrame.Item1 == Const.Frames.LiveView && CamerasAutomaticallyRecorder != null && CamerasAutomaticallyRecorder.Count > 0)
                     {
                         // Leaving the viewer would not help when its camera is the only one that
                         // records automatically.

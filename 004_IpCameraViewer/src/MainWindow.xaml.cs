@@ -166,7 +166,7 @@ namespace IpCameraViewer
             catch(Exception ex)
             {
                 // Any failure while reading the licence falls back to the Community edition.
-                LicenseEdition = LicenseEdition.Free;
+                LicenseEdition = Const.LicenseEdition.Free;
                 Logger.Error(ex);
             }
             
@@ -202,21 +202,21 @@ namespace IpCameraViewer
                 }
                 else if(StartupOptions.IsArchiveView)
                 {
-                    ChangeFrameAsync(Const.Frames.ArchiveView, StartupOptions.CameraId);
+                    ChangeFrameAsync(Const.Frames.Archive, StartupOptions.CameraId);
                 }
                 else if(StartupOptions.IsVideowall || StartupOptions.IsOneToMany || StartupOptions.IsSlideShow)
                 {
-                    ChangeFrameAsync(Const.Frames.MainWindow);
+                    ChangeFrameAsync(Const.Frames.Tiles);
                 }
-                else if(ApplicationProperties.ThumbsSettings.ViewMode == UIMode.ExactCamera)
+                else if(ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.ExactCamera)
                 {
                     ChangeFrameAsync(Const.Frames.LiveView, ApplicationProperties.SelectedCameraSettings.Id);
                 }
-                else if(ApplicationProperties.ThumbsSettings.ViewMode == UIMode.VideoWall
-                        || ApplicationProperties.ThumbsSettings.ViewMode == UIMode.OneToMany
-                        || ApplicationProperties.ThumbsSettings.ViewMode == UIMode.SlideShow)
+                else if(ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.VideoWall
+                        || ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.OneToMany
+                        || ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.SlideShow)
                 {
-                    ChangeFrameAsync(Const.Frames.MainWindow);
+                    ChangeFrameAsync(Const.Frames.Tiles);
                 }
                 else if(Settings.Default.CameraId != 0)
                 {
@@ -226,7 +226,7 @@ namespace IpCameraViewer
                         // view opens instead.
                         if(Settings.Default.Page == 4 && !StartupOptions.IsViewOnly)
                         {
-                            ChangeFrameAsync(Const.Frames.ArchiveView, Settings.Default.CameraId);
+                            ChangeFrameAsync(Const.Frames.Archive, Settings.Default.CameraId);
                         }
                         else
                         {
@@ -236,13 +236,13 @@ namespace IpCameraViewer
                     catch(Exception ex)
                     {
                         // If reopening the saved camera throws, the camera wall opens instead.
-                        ChangeFrameAsync(Const.Frames.MainWindow);
+                        ChangeFrameAsync(Const.Frames.Tiles);
                         Logger.Error(ex);
                     }
                 }
                 else
                 {
-                    ChangeFrameAsync(Const.Frames.MainWindow);
+                    ChangeFrameAsync(Const.Frames.Tiles);
                 }
 
                 // The button can only be hidden here, never shown. It stays visible only if it
@@ -265,7 +265,7 @@ namespace IpCameraViewer
                 InitTitleAnimation();
                 // Forced in LiveView mode. Otherwise scanning starts only when a camera list
                 // exists and is empty; a null list starts nothing.
-                StartLanChecking(ApplicationProperties.ThumbsSettings.ViewMode == UIMode.LiveView);
+                StartLanChecking(ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.LiveView);
                 InitVideoRecordsCleaner();
                 InitIdleChecker();
                 InitAutoUpdater();
@@ -483,13 +483,13 @@ namespace IpCameraViewer
                 }
                 else
                 {
-                    SaveWindowPosition = true;
+                    // IsSaveWindowPosition is true: the position was not given on the command line.
                 }
             }
 
             if(!string.IsNullOrEmpty(StartupOptions.ErrorMessage))
             {
-                ShowError(StartupOptions.ErrorMessage, changeFrame: _currentFrame == null);
+                ShowError(StartupOptions.ErrorMessage, goToMain: _currentFrame == null);
             }
 
             CheckLicenseIsExpired();
@@ -505,7 +505,7 @@ namespace IpCameraViewer
         {
             try
             {
-                if(LicenseEdition == LicenseEdition.Free && !string.IsNullOrEmpty(LicenseCode) && MediaUtils.IsTestExpired(LicenseCode))
+                if(LicenseEdition == Const.LicenseEdition.Free && !string.IsNullOrEmpty(LicenseCode) && MediaUtils.IsTestExpired(LicenseCode))
                 {
                     ShowWarning(IpCameraViewer.Properties.Resources.MainWindow_LicenseKeyExpired_Warning);
                 }

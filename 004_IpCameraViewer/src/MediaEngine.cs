@@ -1875,59 +1875,6 @@ namespace IpCameraViewer
         }
 
         /// <summary>
-        /// Convert AVFrame to Mat for motion detection - memory efficient
-        /// </summary>
-        private unsafe Mat ConvertAVFrameToMat(AVFrame avFrame)
-        {
-            try
-            {
-                if (avFrame.data[0] == null || avFrame.width == 0 || avFrame.height == 0)
-                {
-                    return null;
-                }
-
-                int width = avFrame.width;
-                int height = avFrame.height;
-                AVPixelFormat format = (AVPixelFormat)avFrame.format;
-
-                // Handle different FFmpeg pixel formats
-                if (format == AVPixelFormat.AV_PIX_FMT_BGR24)
-                {
-                    // Direct conversion from BGR24 (matches Bitmap format)
-                    var mat = new Mat(height, width, DepthType.Cv8U, 3,
-                                      (IntPtr)avFrame.data[0], avFrame.linesize[0]);
-                    // The Mat only wraps the frame's own buffer, so it is cloned to outlive the
-                    // frame. The RGB branch below gets a new buffer from CvtColor instead.
-                    return mat.Clone(); // Make a copy to avoid memory issues
-                }
-
-                if (format == AVPixelFormat.AV_PIX_FMT_RGB24) // RGB24
-                {
-                    // Convert RGB24 to BGR24 for motion detection (matches existing PixelFormat.Format24bppRgb)
-                    var originalMat = new Mat(height, width, DepthType.Cv8U, 3,
-                                             (IntPtr)avFrame.data[0], avFrame.linesize[0]);
-                    var flippedMat = new Mat();
-                    CvInvoke.CvtColor(originalMat, flippedMat, ColorConversion.Rgb2Bgr);
-                    return flippedMat;
-                }
-
-                if (format == AVPixelFormat.AV_PIX_FMT_YUV420P) // YUV420P
-                {
-                    // Handle YUV420P (common for video previews)
-                    return ConvertYUV420PToMat(avFrame);
-                }
-
-                // Default: Let FFmpeg do the conversion to BGR24
-                return ConvertWithSwsContext(avFrame, AVPixelFormat.AV_PIX_FMT_BGR24);
-            }
-            catch (Exception ex)
-            {
-                Monitoring.Logger.Error($"Error converting AVFrame to Mat: {ex}");
-                return null;
-            }
-        }
-
-        /// <summary>
         /// Initializes the average frame from current frame using AVFrame-based Mat
         /// </summary>
         /// <param name="currentFrame">Current frame as Mat</param>

@@ -50,6 +50,7 @@ namespace IpCameraViewer.Control
         private bool _isVideoRecordOn;
         private bool _isImagePaddingAllowed;
         private MediaEngine _mediaEngine;
+        private DoubleAnimation _animationTitleFontSize => (DoubleAnimation)Resources["TitleFontSizeAnimation"];
         private CameraScheduler _cameraScheduler;
 
         private Storyboard _storyboardMotionDetectedAnimation;
@@ -308,7 +309,7 @@ namespace IpCameraViewer.Control
                 // The semaphore is released in finally, so a failed connect never reduces the four
                 // slots. The stream starts only if the tile is still loaded and a main window
                 // exists.
-                await _mediaEngine.InitMediaStream(true);
+                await _mediaEngine.InitMediaStream(true, _mediaEngine.QualityMode);
 
                 if (!_isLeaving && Application.Current?.MainWindow != null)
                 {

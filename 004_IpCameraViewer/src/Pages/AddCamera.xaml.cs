@@ -136,7 +136,7 @@ namespace IpCameraViewer.Pages
 			_password.Clear();
 			_checkedPaths.Clear();
 			PrepareToLeavePage();
-			((MainWindow) Application.Current.MainWindow).ChangeFrameAsync(Const.Frames.CamerasMenu);
+			((MainWindow) Application.Current.MainWindow).ChangeFrameAsync(Const.Frames.Tiles);
 			
 		}
 
@@ -510,7 +510,7 @@ namespace IpCameraViewer.Pages
 
                     ParentWindow.UpdateCamerasList();
 
-                    ParentWindow.ChangeFrameAsync(Const.Frames.SettingsCamera, cam.Id);
+                    ParentWindow.ChangeFrameAsync(Const.Frames.LiveView, cam.Id);
                     return;
                 }
                 else

@@ -1347,7 +1347,7 @@ namespace IpCameraViewer.Pages
                 }
                 else
                 {
-                    ParentWindow.ChangeFrameAsync(Const.Frames.Archive_Root);
+                    ParentWindow.ChangeFrameAsync(Const.Frames.Tiles);
                 }
 
                 await Task.Delay(500);
@@ -1471,7 +1471,7 @@ namespace IpCameraViewer.Pages
                         await cameraProperties.RemoveAsync();
                         ParentWindow.UpdateCamerasList();
 
-                        ParentWindow.ChangeFrameAsync(Const.Frames.Archive_Root);
+                        ParentWindow.ChangeFrameAsync(Const.Frames.Tiles);
                         break;
                 }
                 ParentWindow.DialogClosed();

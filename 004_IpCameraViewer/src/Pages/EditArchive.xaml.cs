@@ -140,7 +140,7 @@ namespace IpCameraViewer.Pages
                 ParentWindow.ShowError(ex);
                 Monitoring.Logger.Error(ex);
             }
-            ((MainWindow)Application.Current.MainWindow).ChangeFrameAsync(Const.Frames.Playback, _cameraId);
+            ((MainWindow)Application.Current.MainWindow).ChangeFrameAsync(Const.Frames.Archive, _cameraId);
         }
 
         private void _buttonCancel_Click(object sender, RoutedEventArgs e)
@@ -152,7 +152,7 @@ namespace IpCameraViewer.Pages
             }
             else
             {
-                ParentWindow.ChangeFrameAsync(Const.Frames.Playback, _cameraId);
+                ParentWindow.ChangeFrameAsync(Const.Frames.Archive, _cameraId);
             }
 
         }

@@ -5,6 +5,7 @@ using System.Windows.Shapes;
 using System.Windows.Media.Animation;
 using System.IO;
 using IpCameraViewer.Tools;
+using IpCameraViewer.Tools.Static;
 
 namespace IpCameraViewer.Pages
 {
@@ -55,7 +56,7 @@ namespace IpCameraViewer.Pages
             }
             catch (Exception ex)
             {
-                this.ParentWindow.ShowError(ex.Message, returnToMainScreen: true);
+                this.ParentWindow.ShowError(ex.Message, goToMain: true);
             }
         }
 
@@ -84,7 +85,7 @@ namespace IpCameraViewer.Pages
         /// </summary>
         private void _buttonCancel_Click(object sender, RoutedEventArgs e)
         {
-            (Application.Current.MainWindow as MainWindow).ChangeFrame(Const.Frames.Main);
+            (Application.Current.MainWindow as MainWindow).ChangeFrame(Const.Frames.Tiles);
         }
 
         MainWindow ParentWindow

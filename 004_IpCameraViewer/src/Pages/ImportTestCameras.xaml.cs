@@ -116,7 +116,7 @@ namespace IpCameraViewer.Pages
 		{
 			_dispatcherTimer.Stop();
 			_dispatcherTimer.IsEnabled = false;
-			ParentWindow.ChangeFrameAsync(Const.Frames.Camera);
+			ParentWindow.ChangeFrameAsync(Const.Frames.Tiles);
 		}
 
 		MainWindow ParentWindow
@@ -137,7 +137,7 @@ namespace IpCameraViewer.Pages
 			if (_cancellationTokenSource != null)
 				try { _cancellationTokenSource.Cancel(); }
 				catch { }
-			ParentWindow.ChangeFrameAsync(Const.Frames.Camera);
+			ParentWindow.ChangeFrameAsync(Const.Frames.Tiles);
 		}
 	}
 }

@@ -1117,7 +1117,7 @@ namespace IpCameraViewer.Pages
             try
             {
                 ParentWindow.IdleSinceDateTime = DateTime.Now;
-                ParentWindow.ChangeFrameAsync(Const.Frames.ArchivePage, _cameraId);
+                ParentWindow.ChangeFrameAsync(Const.Frames.Archive, _cameraId);
                 //leave some time for oart=ge to be loaded
                 await Task.Delay(500);
             }
@@ -1241,7 +1241,7 @@ namespace IpCameraViewer.Pages
 
                     ParentWindow.UpdateCamerasList();
 
-                    ParentWindow.ChangeFrameAsync(Const.Frames.StartPage);
+                    ParentWindow.ChangeFrameAsync(Const.Frames.Tiles);
 
                     DestroyMediaEngine();
                 }
@@ -2157,7 +2157,7 @@ namespace IpCameraViewer.Pages
         private void itemChangePath_Click(object sender, RoutedEventArgs e)
         {
             ParentWindow.IdleSinceDateTime = DateTime.Now;
-            ParentWindow.ChangeFrameAsync(Const.Frames.PathSettings, _cameraId);
+            ParentWindow.ChangeFrameAsync(Const.Frames.AddCamera, _cameraId);
         }
 
         private void ItemShowRecordings_Click(object sender, RoutedEventArgs e)

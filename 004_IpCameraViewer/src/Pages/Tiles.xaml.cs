@@ -104,7 +104,7 @@ namespace IpCameraViewer.Pages
 					UpdateTiles(true);
 					UpdateMediaStreamPriority();
 					CheckStartupOptions();
-					ParentWindow?.CheckHddMemoryState();
+					ParentWindow?.CheckHddMemoryState(-1);
 					_listOfTiles.AnimateUIElementOpacity(0.01, 1, TimeSpan.FromMilliseconds(2000));
 				}), DispatcherPriority.Normal);
 			}
@@ -380,7 +380,7 @@ namespace IpCameraViewer.Pages
 		{
 			if (ActiveTilesCounter < (int)MediaUtils.GetAllowedNumberOfCameras(MainWindow.LicenseEdition))
 			{
-				ParentWindow.ChangeFrameAsync(Const.Frames.Settings);
+				ParentWindow.ChangeFrameAsync(Const.Frames.AddCamera);
 				return;
 			}
 
@@ -432,7 +432,7 @@ namespace IpCameraViewer.Pages
 		private void ImportCamerasTile_Click(object sender, EventArgs e)
 		{
 			CameraProperties.ClearCache();
-			ParentWindow.ChangeFrameAsync(Const.Frames.Import);
+			ParentWindow.ChangeFrameAsync(Const.Frames.ImportTestCameras);
 		}
 
 
@@ -450,7 +450,7 @@ namespace IpCameraViewer.Pages
 				if (tileOrTileControl is TileControl)
 				{
 					var id = ((TileControl)tileOrTileControl).CameraId;
-					ParentWindow.ChangeFrameAsync(Const.Frames.Details, id);
+					ParentWindow.ChangeFrameAsync(Const.Frames.LiveView, id);
 				}
 			}
 			else if (UIMode == UIMode.OneToMany)
@@ -460,7 +460,7 @@ namespace IpCameraViewer.Pages
 				if (tileOrTileControl == _tileBig || (SelectedTile != null && SelectedTile.CameraId == ((TileControl)tileOrTileControl).CameraId))
 				{
 					var id = SelectedTile.CameraId;
-					ParentWindow.ChangeFrameAsync(Const.Frames.Details, id);
+					ParentWindow.ChangeFrameAsync(Const.Frames.LiveView, id);
 				}
 				else if (tileOrTileControl is TileControl)
 				{
@@ -530,7 +530,7 @@ namespace IpCameraViewer.Pages
 		private void View_Click(object sender, EventArgs e)
 		{
 			var id = ((TileControl)sender).CameraId;
-			ParentWindow.ChangeFrameAsync(Const.Frames.Details, id);
+			ParentWindow.ChangeFrameAsync(Const.Frames.LiveView, id);
 		}
 
 
@@ -665,13 +665,13 @@ namespace IpCameraViewer.Pages
 
 					if (removeLastTile)
 					{
-						ParentWindow.ChangeFrameAsync(Const.Frames.Welcome);
+						ParentWindow.ChangeFrameAsync(Const.Frames.AddCamera);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				ParentWindow.ShowError(ex.Message, levelExtended: true);
+				ParentWindow.ShowError(ex.Message, goToMain: true);
 				Monitoring.Logger.Error(ex);
 			}
 			finally
@@ -1938,8 +1938,8 @@ namespace IpCameraViewer.Pages
 								tile.RemoteAccessNeeded -= TileAsksForRemoteAccess;
 								tile.ImageChanged -= Tile_ImageChanged;
 								// Engine destruction deferred to background
-								if (nextFrame != Const.Frames.Details
-								   && nextFrame != Const.Frames.Welcome)
+								if (nextFrame != Const.Frames.LiveView
+								   && nextFrame != Const.Frames.AddCamera)
 								{
 									tilesToDestroy.Add(tile);
 								}
@@ -2410,7 +2410,7 @@ namespace IpCameraViewer.Pages
 					}
 				}
 			}
-			mainWindow?.ChangeFrameAsync(Const.Frames.Welcome);
+			mainWindow?.ChangeFrameAsync(Const.Frames.AddCamera);
 		}
 
 
