@@ -39,7 +39,7 @@ namespace IpCameraViewer
                 _radioVideowall.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.VideoWall;
                 _radioOneToMany.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.OneToMany;
                 _radioSlideshow.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.SlideShow;
-                _radioDefault.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.Default;
+                _radioDefault.IsChecked = ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.Default || ApplicationProperties.ThumbsSettings.ViewMode == Const.UIMode.MainScreenViewModeDefault;
                 // This must run after the view-mode settings are read and relies on _comboCameras
                 // already holding its items. With no items it selects nothing.
                 CalculateSelectedCamera();// Application properties must be loaded before calling this

@@ -74,10 +74,12 @@ namespace IpCameraViewer.Tools
             {
                 get
                 {
-                    // Each check lower-cases the stored text and looks for a mode name inside it,
-                    // in the order shown, and the first match wins. Empty text, or text matching
-                    // none of the names, gives the default mode.
+                    // A stored mode name gives that mode. Otherwise each check lower-cases the
+                    // stored text and looks for a mode name inside it, in the order shown, and the
+                    // first match wins. Empty text, or text matching none of the names, gives the
+                    // default mode.
                     if (string.IsNullOrEmpty(ViewMode_asString)) return Const.UIMode.MainScreenViewModeDefault;
+                    else if (Enum.TryParse(ViewMode_asString, true, out Const.UIMode mode)) return mode;
                     else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode40x30.ToString())) return Const.UIMode.MainScreenViewMode40x30;
                     else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode80x60.ToString())) return Const.UIMode.MainScreenViewMode80x60;
                     else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode20x15.ToString())) return Const.UIMode.MainScreenViewMode20x15;

@@ -29,7 +29,7 @@ namespace IpCameraViewer.Tests
             Assert.True(loaded);
             Assert.Single(XDocument.Load(Const.SettingsFilePath).Elements());
             Assert.Equal(480, ApplicationProperties.MainScreenSettings.TileWidth);
-            Assert.Equal("VideoWall", ApplicationProperties.ThumbsSettings.ViewMode_asString);
+            Assert.Equal(Const.UIMode.VideoWall, ApplicationProperties.ThumbsSettings.ViewMode);
             Assert.True(ApplicationProperties.AdvancedSettings.SystemTrayOnClose);
         }
 
