@@ -745,7 +745,7 @@ namespace IpCameraViewer
             try
             {
                 string helpPageUrl = Properties.Resources.MainWindow_HelpPage_Url;
-                Process.Start(helpPageUrl);
+                Process.Start(new ProcessStartInfo(helpPageUrl) { UseShellExecute = true });
             }
             catch (Exception x)
             {
@@ -793,7 +793,7 @@ namespace IpCameraViewer
                 {
                     if (LicenseEdition == Const.LicenseEdition.Free)
                     {
-                        Process.Start(navigateUrl);
+                        Process.Start(new ProcessStartInfo(navigateUrl) { UseShellExecute = true });
                     }
                     else
                     {
@@ -809,7 +809,7 @@ namespace IpCameraViewer
             {
                 try
                 {
-                    Process.Start(Const.ApplicationPath);
+                    Process.Start(new ProcessStartInfo(Const.ApplicationPath) { UseShellExecute = true });
                 }
                 catch (Exception x)
                 {
@@ -1038,7 +1038,7 @@ namespace IpCameraViewer
                 Application.Current?.Dispatcher.Invoke(()
                 =>
                 {
-                    System.Diagnostics.Process.Start(Properties.Resources.General_PurchasePage_Url);
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Properties.Resources.General_PurchasePage_Url) { UseShellExecute = true });
                 }, DispatcherPriority.Send);
             }
             catch (Exception ex)

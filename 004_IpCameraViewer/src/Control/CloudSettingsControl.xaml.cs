@@ -151,7 +151,7 @@ namespace IpCameraViewer.Control
         {
             try
             {
-                Process.Start(Const.YOUTUBE_DASHBOARD_PAGE);
+                Process.Start(new ProcessStartInfo(Const.YOUTUBE_DASHBOARD_PAGE) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -171,7 +171,7 @@ namespace IpCameraViewer.Control
             {
                 try
                 {
-                    Process.Start("https://support.google.com/youtube/answer/2474026");
+                    Process.Start(new ProcessStartInfo("https://support.google.com/youtube/answer/2474026") { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
@@ -185,7 +185,7 @@ namespace IpCameraViewer.Control
         {
             try
             {
-                Process.Start(Const.FACEBOOK_LIVE_EVENTS_PAGE);
+                Process.Start(new ProcessStartInfo(Const.FACEBOOK_LIVE_EVENTS_PAGE) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -36,7 +36,7 @@ namespace IpCameraViewer.Control
         {
             try
             {
-                Process.Start(Const.TELEGRAM_BOT_WEB_URL);
+                Process.Start(new ProcessStartInfo(Const.TELEGRAM_BOT_WEB_URL) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -88,7 +88,7 @@ namespace IpCameraViewer.Control
             try
             {
                 string url = string.Format(Const.TELEGRAM_BOT_DESKTOP_URL, InstanceId);
-                Process.Start(url);
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                 // Marked handled only after the browser was started, which stops the routed Click
                 // from bubbling further.
                 e.Handled = true;

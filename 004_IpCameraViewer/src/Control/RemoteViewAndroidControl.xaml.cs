@@ -36,7 +36,7 @@ namespace IpCameraViewer.Control
         {
             try
             {
-                Process.Start(link);
+                Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -86,7 +86,7 @@ namespace IpCameraViewer.Control
         {
             try
             {
-                Process.Start(link);
+                Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

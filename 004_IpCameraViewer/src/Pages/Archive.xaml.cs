@@ -1956,7 +1956,7 @@ namespace IpCameraViewer.Pages
             {
                 try
                 {
-                    Process.Start(screenShotsPath.FullName);
+                    Process.Start(new ProcessStartInfo(screenShotsPath.FullName) { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
@@ -1981,7 +1981,7 @@ namespace IpCameraViewer.Pages
             {
                 try
                 {
-                    Process.Start(eventsPath.FullName);
+                    Process.Start(new ProcessStartInfo(eventsPath.FullName) { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
@@ -2003,7 +2003,7 @@ namespace IpCameraViewer.Pages
             {
                 try
                 {
-                    Process.Start(LastScreenPath);
+                    Process.Start(new ProcessStartInfo(LastScreenPath) { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {

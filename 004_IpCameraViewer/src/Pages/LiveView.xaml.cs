@@ -2183,7 +2183,7 @@ namespace IpCameraViewer.Pages
             var screenShotPath = await MediaUtils.GetScreenShotPath(_cameraProperties);
             if (screenShotPath != null && screenShotPath.Exists)
             {
-                Process.Start(screenShotPath.FullName);
+                Process.Start(new ProcessStartInfo(screenShotPath.FullName) { UseShellExecute = true });
             }
             else
             {
@@ -2198,7 +2198,7 @@ namespace IpCameraViewer.Pages
             var eventsPath = await MediaUtils.GetEventImagesPathAsync(_cameraProperties);
             if (eventsPath != null && eventsPath.Exists)
             {
-                Process.Start(eventsPath.FullName);
+                Process.Start(new ProcessStartInfo(eventsPath.FullName) { UseShellExecute = true });
             }
             else
             {
@@ -2212,7 +2212,7 @@ namespace IpCameraViewer.Pages
 
             if (LastScreenPath != null && new FileInfo(LastScreenPath).Exists)
             {
-                Process.Start(LastScreenPath);
+                Process.Start(new ProcessStartInfo(LastScreenPath) { UseShellExecute = true });
             }
             else
             {
@@ -2227,7 +2227,7 @@ namespace IpCameraViewer.Pages
             var videoPath = await MediaUtils.GetVideoRecordingPathAsync(_cameraProperties);
             if (videoPath != null && videoPath.Exists)
             {
-                Process.Start(videoPath.FullName);
+                Process.Start(new ProcessStartInfo(videoPath.FullName) { UseShellExecute = true });
             }
             else
             {
@@ -3093,7 +3093,7 @@ namespace IpCameraViewer.Pages
             try
             {
                 ParentWindow.IdleSinceDateTime = DateTime.Now;
-                System.Diagnostics.Process.Start(Const.YOUTUBE_DASHBOARD_PAGE);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Const.YOUTUBE_DASHBOARD_PAGE) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -3107,7 +3107,7 @@ namespace IpCameraViewer.Pages
             try
             {
                 ParentWindow.IdleSinceDateTime = DateTime.Now;
-                System.Diagnostics.Process.Start(Const.FACEBOOK_LIVE_EVENTS_PAGE);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Const.FACEBOOK_LIVE_EVENTS_PAGE) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

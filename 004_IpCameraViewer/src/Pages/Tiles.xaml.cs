@@ -418,7 +418,7 @@ namespace IpCameraViewer.Pages
 				{
 					Application.Current.Dispatcher.Invoke(() =>
 					{
-						Process.Start(Properties.Resources.General_PurchasePage_Url);
+						Process.Start(new ProcessStartInfo(Properties.Resources.General_PurchasePage_Url) { UseShellExecute = true });
 					}, DispatcherPriority.Send);
 				}
 				catch (Exception ex)
