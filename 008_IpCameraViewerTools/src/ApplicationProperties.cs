@@ -23,6 +23,11 @@ namespace IpCameraViewer.Tools
         public static bool SectionExists = Load();
 
         /// <summary>
+        /// The cameras of the configuration file.
+        /// </summary>
+        public static System.Collections.Generic.IList<CameraProperties> Cameras => CameraProperties.GetCamerasFromConfig();
+
+        /// <summary>
         /// These start as null until Load or the UI sets them, and null means the value was never
         /// configured.
         /// </summary>

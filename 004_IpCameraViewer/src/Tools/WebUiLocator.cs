@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using IpCameraViewer.Tools;
+using IpCameraViewer.Tools.Static;
+
+namespace IPCameraViewer.Tools
+{
+    /// <summary>
+    /// Finds a camera's web page: HTTP on the camera's host, ports 80 and 8080.
+    /// </summary>
+    public static class WebUiLocator
+    {
+        private static readonly int[] _ports = { 80, 8080 };
+        private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(Const.COMMON_HTTP_DELAY) };
+
+        /// <summary>
+        /// The host of a camera address; null for a local camera or an address with none.
+        /// </summary>
+        public static string TryGetHost(string path)
+        {
+            return !string.IsNullOrEmpty(path) && !path.StartsWith(Const.WEBCAMERA_PATH_PREFIX, StringComparison.OrdinalIgnoreCase)
+                && Uri.TryCreate(path.Trim(), UriKind.Absolute, out Uri uri) && !string.IsNullOrEmpty(uri.Host) ? uri.Host : null;
+        }
+
+        /// <summary>
+        /// The first address on the camera's host that answers HTTP (any status, a login page
+        /// too); null when none does.
+        /// </summary>
+        public static string TryDetectWebUi(string path)
+        {
+            string host = TryGetHost(path);
+            if (host == null)
+            {
+                return null;
+            }
+
+            foreach (int port in _ports)
+            {
+                string url = new UriBuilder(Uri.UriSchemeHttp, host, port).Uri.ToString();
+                try
+                {
+                    using (_httpClient.Send(new HttpRequestMessage(HttpMethod.Get, url), HttpCompletionOption.ResponseHeadersRead))
+                    {
+                        return url;
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Probes every camera never probed and without a web page, and saves what it finds.
+        /// </summary>
+        public static void DiscoverMissing(IList<CameraProperties> cameras)
+        {
+            foreach (var camera in cameras)
+            {
+                if (string.IsNullOrEmpty(camera.WebUi) && !camera.WebUiProbeDate.HasValue)
+                {
+                    camera.WebUiProbeDate = DateTime.Now;
+                    camera.WebUi = TryDetectWebUi(camera.Path);
+                    camera.SaveWebUi();
+                }
+            }
+        }
+    }
+}
