@@ -451,7 +451,7 @@ namespace IpCameraViewer.Control
                 }
 
                 // The URL is opened by the shell's default handler; a failure is only logged.
-                Process.Start(new ProcessStartInfo(new ProcessStartInfo(target) { UseShellExecute = true }) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
