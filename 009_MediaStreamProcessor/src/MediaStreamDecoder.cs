@@ -77,13 +77,20 @@ namespace MediaStreamProcessor
             }
         }
 
-        public static void DestroyCachedDecoders()
+        /// <summary>
+        /// Stops and forgets every cached decoder, or only the camera's when an id is given, so
+        /// that the next request makes a new one.
+        /// </summary>
+        public static void DestroyCachedDecoders(long? cameraId = null)
         {
             List<MediaStreamDecoder> decoders;
             lock (_cachedDecoders)
             {
-                decoders = _cachedDecoders.Values.ToList();
-                _cachedDecoders.Clear();
+                decoders = _cachedDecoders.Values.Where(d => cameraId == null || d._cameraId == cameraId).ToList();
+                foreach (var decoder in decoders)
+                {
+                    _cachedDecoders.Remove(GetCacheKey(decoder._cameraId, decoder._path));
+                }
             }
 
             foreach (var decoder in decoders)

@@ -4,6 +4,8 @@
 //   POST /hub/{GetSnapshot|GetCurrentDateTime|GetConfiguration|GetToken|GetLiveStream}[?instance=<InstanceId>]
 //        body: the request's JSON argument -> the argument of the app's matching Send* call (504 if none in 10 s)
 //   GET  /hub/notifications -> the SendSnapshotNotification arguments received so far, as a JSON array
+//   POST /api/LiveStream, body LiveStreamRequest {InstanceId, Token, CameraId} -> LiveStreamResponse: the links this
+//        bridge gives the camera (input to push to; web, mp4 and json outputs), as the app's RemoteConnector asks them
 // Start: dotnet BridgeHub.dll --urls http://127.0.0.1:5080 ; the app's RemoteAccessApi appSetting points at that URL.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
@@ -96,6 +98,27 @@ app.MapGet("/hub/notifications", () =>
 {
 	lock (notifications)
 		return Results.Text("[" + string.Join(",", notifications) + "]", "application/json");
+});
+
+app.MapPost("/api/LiveStream", async (HttpRequest request) =>
+{
+	using var body = await JsonDocument.ParseAsync(request.Body);
+	string instance = body.RootElement.GetProperty("InstanceId").GetString();
+	string camera = body.RootElement.GetProperty("CameraId").GetString();
+	string view = $"{request.Scheme}://{request.Host}/view/{instance}/{camera}";
+	return Results.Json(new
+	{
+		State = "ok",
+		IsAuthenticated = true,
+		AuthRequired = false,
+		Stream = new
+		{
+			Name = camera,
+			CameraId = camera,
+			Input = $"rtmp://{request.Host.Host}/live/{instance}_{camera}",
+			Outputs = new[] { new { Key = "web", Value = view }, new { Key = "mp4", Value = view + ".mp4" }, new { Key = "json", Value = view + ".json" } }
+		}
+	}, new JsonSerializerOptions());
 });
 
 app.Run();

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Configuration;
 using CloudGate;
+using IPCameraViewer.Tools;
 using Newtonsoft.Json.Linq;
 using SelleZa.Bridge.Domain;
 using SelleZa.Bridge.Domain.Authentication;
@@ -43,6 +45,25 @@ namespace IpCameraViewer.Tests
 
             connector.Close();
             Assert.False(connector.IsConnected);
+        }
+
+        [Fact]
+        public void RemoteConnectorGetsEachCamerasLinksFromTheBridgeApi()
+        {
+            using var hub = new BridgeHubFixture();
+            // MainWindow's RemoteConnector finds the bridge through the RemoteAccessApi appSetting.
+            Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            configuration.AppSettings.Settings.Remove("RemoteAccessApi");
+            configuration.AppSettings.Settings.Add("RemoteAccessApi", hub.Url);
+            configuration.Save();
+            ConfigurationManager.RefreshSection("appSettings");
+
+            var links = RemoteConnector.GetInstance("instance-1", string.Empty, new[] { 7L, 3L }).RetrieveLinks();
+
+            Assert.Equal(new[] { 7L, 3L }, links.Select(l => l.cameraId));
+            Assert.EndsWith("/live/instance-1_7", links[0].input);
+            Assert.Equal(new[] { "web", "mp4", "json" }, links[0].output.Select(o => o.key));
+            Assert.EndsWith("/view/instance-1/3", links[1].output[0].value);
         }
     }
 }

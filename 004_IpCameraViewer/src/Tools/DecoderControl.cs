@@ -8,15 +8,12 @@ namespace IpCameraViewer.Tools
     public static class DecoderControl
     {
         /// <summary>
-        /// Stops the camera's cached decoder after its settings changed, so that its stream is
-        /// made again when the camera is shown next.
+        /// Stops and forgets the camera's cached decoders after its settings changed, so that its
+        /// stream is made again with them when the camera is shown next.
         /// </summary>
         public static void UpdateDecoderByCameraSettings(long id, CameraProperties camModel)
         {
-            if (camModel != null)
-            {
-                MediaStreamDecoder.GetCachedDecoder(id, camModel.Path)?.DestroyStreamDecoding("camera settings changed");
-            }
+            MediaStreamDecoder.DestroyCachedDecoders(id);
         }
     }
 }
