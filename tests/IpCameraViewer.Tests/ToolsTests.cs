@@ -67,5 +67,30 @@ namespace IpCameraViewer.Tests
             Assert.True(MediaUtils.IsDateTimeAllowed(reloaded, monday.AddDays(5).AddHours(23).AddMinutes(30)));
             Assert.Throws<ArgumentException>(() => new TimeRangeInWeekDay(DayOfWeek.Monday, TimeSpan.FromHours(18), TimeSpan.FromHours(9)));
         }
+
+        [Fact]
+        public void RecordingFileNamesCarryTheCameraAndTimeToTheArchive()
+        {
+            var recorded = new DateTime(2026, 12, 13, 14, 5, 0);
+            string tempFile = MediaUtils.GetTempMediaFilePath_FFmpeg(12, recorded);
+
+            // The temp-video cleaner reads the camera and time back from the name ...
+            object[] parts = MediaUtils.GetTempMediaFilePathParts(Path.GetFileName(tempFile));
+            Assert.Equal(12L, parts[0]);
+            Assert.Equal(recorded, parts[2]);
+            Assert.Null(MediaUtils.GetTempMediaFilePathParts("camera.ts"));
+
+            // ... and the archive file it names is read by the Archive page as starting then.
+            var record = new IpCameraViewer.Pages.Record(new FileInfo(Path.Combine(Path.GetTempPath(), (string)parts[3] + Const.VIDEO_ARCHIVE_FILE_EXTENSION)));
+            Assert.Equal(recorded, record.GetCreated());
+        }
+
+        [Fact]
+        public void CameraCredentialsGoIntoTheStreamUrl()
+        {
+            Assert.Equal("rtsp://admin:p%40ss@camera.local:554/live", MediaUtils.ApplyUrlPassword("rtsp://camera.local:554/live", "admin", "p@ss"));
+            Assert.Equal("http://viewer:@camera.local/mjpg", MediaUtils.ApplyUrlPassword("http://old:secret@camera.local/mjpg", "viewer", null));
+            Assert.Equal("rtsp://camera.local/live", MediaUtils.ApplyUrlPassword("rtsp://camera.local/live", "", "x"));
+        }
     }
 }
