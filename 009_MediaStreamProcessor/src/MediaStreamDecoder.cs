@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace MediaStreamProcessor
@@ -52,8 +51,7 @@ namespace MediaStreamProcessor
         /// </summary>
         protected static string GetCacheKey(long cameraId, string path)
         {
-            var match = Regex.Match(path ?? string.Empty, Const.UrlWithAuthRegex);
-            return cameraId + "|" + (match.Success ? match.Groups["begin"].Value + match.Groups["end"].Value : path);
+            return cameraId + "|" + (IpCameraViewer.Tools.MediaUtils.RemoveUrlCredentials(path) ?? path);
         }
 
         protected static MediaStreamDecoder GetCachedDecoder(string key)
