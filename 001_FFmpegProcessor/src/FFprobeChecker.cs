@@ -205,7 +205,7 @@ namespace FFmpegProcessor
                     // running.
                     _process = process;
 
-                    process.StartInfo.FileName = "FFmpeg/ffprobe-anycam";
+                    process.StartInfo.FileName = MediaStreamProcessor.Constants.FFPROBE_PATH;
                     process.StartInfo.Arguments = command;
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.UseShellExecute = false;

@@ -386,7 +386,7 @@ namespace IpCameraViewer
 			try
 			{
 				var absPath = Path.GetFullPath(_filePath);
-				var ffmpegPath = "FFmpeg/ffmpeg-rentefen";
+				var ffmpegPath = MediaStreamProcessor.Constants.FFMPEG_ENCODER_PATH;
 				// -ss after -i seeks by decoding, which is slower but starts at the exact frame,
 				// since the clip is re-encoded anyway. Times use three decimals, so 75.5 s becomes
 				// "75.500".

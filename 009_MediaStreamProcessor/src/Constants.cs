@@ -6,9 +6,11 @@ namespace MediaStreamProcessor
     public static class Constants
     {
         // ffmpeg runs from the FFmpeg folder under the working folder: one name for the live
-        // connectors, another for the archive encoders, which are counted by their process name.
+        // connectors, another for the archive encoders, which are counted by their process name,
+        // and ffprobe for the stream checks.
         public const string FFMPEG_FOLDER = "FFmpeg";
-        public const string FFMPEG_CONNECTOR_PATH = FFMPEG_FOLDER + "/ffmpeg-anycam";
+        public const string FFMPEG_CONNECTOR_PATH = FFMPEG_FOLDER + "/ffmpeg-connector";
+        public const string FFPROBE_PATH = FFMPEG_FOLDER + "/ffprobe";
         public const string FFMPEG_ENCODER_NAME = "ffmpeg-encoder";
         public const string FFMPEG_ENCODER_PATH = FFMPEG_FOLDER + "/" + FFMPEG_ENCODER_NAME;
 

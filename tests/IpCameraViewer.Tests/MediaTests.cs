@@ -32,7 +32,7 @@ namespace IpCameraViewer.Tests
         {
             Directory.CreateDirectory(Path.Combine(Folder, Constants.FFMPEG_FOLDER));
             File.CreateSymbolicLink(Path.Combine(Folder, Constants.FFMPEG_CONNECTOR_PATH), "/usr/bin/ffmpeg");
-            File.CreateSymbolicLink(Path.Combine(Folder, Constants.FFMPEG_FOLDER, "ffprobe-anycam"), "/usr/bin/ffprobe");
+            File.CreateSymbolicLink(Path.Combine(Folder, Constants.FFPROBE_PATH), "/usr/bin/ffprobe");
             Environment.CurrentDirectory = Folder;
 
             Make("-f lavfi -i testsrc=size=320x240:rate=10 -t 1 video.mp4");
