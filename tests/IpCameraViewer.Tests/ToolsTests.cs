@@ -86,11 +86,13 @@ namespace IpCameraViewer.Tests
         }
 
         [Fact]
-        public void CameraCredentialsGoIntoTheStreamUrl()
+        public void CameraCredentialsGoIntoTheStreamUrlAndBareAddressesReadAsHttp()
         {
             Assert.Equal("rtsp://admin:p%40ss@camera.local:554/live", MediaUtils.ApplyUrlPassword("rtsp://camera.local:554/live", "admin", "p@ss"));
             Assert.Equal("http://viewer:@camera.local/mjpg", MediaUtils.ApplyUrlPassword("http://old:secret@camera.local/mjpg", "viewer", null));
             Assert.Equal("rtsp://camera.local/live", MediaUtils.ApplyUrlPassword("rtsp://camera.local/live", "", "x"));
+            Assert.Equal(new object[] { "http", null, null, "192.168.1.10", 80, "/" }, MediaUtils.GetPathParts("192.168.1.10"));
+            Assert.Equal(new object[] { "http", "admin", "pw", "cam.local", 8080, "/video" }, MediaUtils.GetPathParts(" admin:pw@cam.local:8080/video"));
         }
     }
 }
