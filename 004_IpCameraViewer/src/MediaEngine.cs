@@ -209,10 +209,10 @@ namespace IpCameraViewer
                               !MediaUtils.IsAudioDeviceAvailable ||
                               soundMute;
             }
-            else if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.CUSTOM)
+            else if (_cameraProperties.StreamMode == IpCameraViewer.Tools.Static.Const.StreamMode.ONVIF)
             {
-                // Pseudo mode uses the RTSP decoder, but with AuxValue_Auth as its source instead
-                // of PathWithAuth.
+                // ONVIF mode uses the RTSP decoder, but with AuxValue_Auth (the stream address the
+                // device gave) as its source instead of PathWithAuth.
                 _mediaStreamDecoder = RtspDecoder.GetInstance(
                     _cameraProperties.Id,
                     _cameraProperties.AuxValue_Auth,

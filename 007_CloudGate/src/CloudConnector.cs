@@ -489,7 +489,7 @@ namespace CloudGate
                         string path = null;
                         switch (cameraProperties.StreamMode)
                         {
-                                case Const.StreamMode.CUSTOM:
+                                case Const.StreamMode.ONVIF:
                                     path = cameraProperties.AuxValue_Auth;
                                 break;
                             default:
@@ -501,7 +501,7 @@ namespace CloudGate
                         // prefer_tcp plus a timeout, and a plain HTTP source gets only a timeout.
                         bool isRTSP = cameraProperties.TransportProtocol == Const.TransportProtocol.TCP
                             && (cameraProperties.StreamMode == Const.StreamMode.RTSP
-                                || cameraProperties.StreamMode == Const.StreamMode.CUSTOM);
+                                || cameraProperties.StreamMode == Const.StreamMode.ONVIF);
 
                         bool isHTTP = !isRTSP && path.ToLower().StartsWith("http");
 

@@ -229,7 +229,9 @@ namespace IpCameraViewer.Control
                     // The empty first entry saves as an empty sound source.
                     _cameraProperties.SoundSource = this._comboSoundSources.Text;
                 }
-                if (ProtocolVisibility == Visibility.Visible)
+                // With nothing selected (an AUTO camera, which the combo doesn't offer), the stored
+                // protocol stays.
+                if (ProtocolVisibility == Visibility.Visible && comboProtocol.SelectedItem != null)
                 {
                     Const.TransportProtocol t = (Const.TransportProtocol)((ComboBoxItem)comboProtocol.SelectedItem).Tag;
                     // The stored metadata holds a format chosen for the old protocol, so it is

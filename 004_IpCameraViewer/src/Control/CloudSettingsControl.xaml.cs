@@ -125,20 +125,23 @@ namespace IpCameraViewer.Control
         }
 
         /// <summary>
-        /// Item tags are matched to the CloudType name ignoring case, e.g. tag "customcloud"
-        /// matches CustomCloud. With no match, None at index 0 stays selected. Every item needs a
-        /// Tag, since a null Tag throws here.
+        /// Item tags are matched to the CloudType as UpdateCloudPropertiesPanel maps them, e.g. tag
+        /// "customcloud" to SECOCAM. With no match, None at index 0 stays selected. Every item
+        /// needs a Tag, since a null Tag throws here.
         /// </summary>
         private void SetDefaultCloud()
         {
             _comboCloud.SelectedIndex = 0;//none
+            string cloudTag = _cameraProperties.CloudType == Const.CloudType.OLYMPUS ? "youtube"
+                : _cameraProperties.CloudType == Const.CloudType.GARMIN ? "facebook"
+                : _cameraProperties.CloudType == Const.CloudType.SECOCAM ? "customcloud" : "none";
 
             foreach (var item in _comboCloud.Items)
             {
                 var tabItem = item as System.Windows.Controls.ComboBoxItem;
                 if (tabItem != null)
                 {
-                    if (tabItem.Tag.ToString().ToUpper() == _cameraProperties.CloudType.ToString().ToUpper())
+                    if (tabItem.Tag.ToString() == cloudTag)
                     {
                         tabItem.IsSelected = true;
                         break;
