@@ -781,7 +781,7 @@ namespace IpCameraViewer
 
             DialogOpened();
 
-            var result = await DialogManager.ShowMessageAsync(this, Properties.Resources.MainWindow_AboutAnyCam_Title, string.Format(Properties.Resources.MainWindow_AboutAnyCam_Message, Version, licenseMode, "https://www.camera-vendor.example"), MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary, settings);
+            var result = await DialogManager.ShowMessageAsync(this, Properties.Resources.MainWindow_AboutAnyCam_Title, string.Format(Properties.Resources.MainWindow_AboutDialog_Message, Version, licenseMode, "https://www.camera-vendor.example"), MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary, settings);
 
             DialogClosed();
 

@@ -477,7 +477,7 @@ namespace IpCameraViewer
 		{   /* always side a new one (for example we can't detect the entry point, in that case app will be crashed) */
 			// Starts the whole executable again instead of opening a second window in this
 			// process.
-			Process.Start(Application.ResourceAssembly.Location);
+			Process.Start(Environment.ProcessPath);
 		}
 
 		private Rectangle GetWindowRectangle()

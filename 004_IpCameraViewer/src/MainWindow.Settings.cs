@@ -26,6 +26,8 @@ namespace IpCameraViewer
         /// </summary>
         private void LoadSettings()
         {
+            // The camera list is filled first: choosing the selected camera below needs it.
+            _comboCameras.ItemsSource = Cameras;
             // Loading settings does not require Magnifier singleton
             if (ApplicationProperties.SectionExists)
             {

@@ -463,12 +463,12 @@ namespace IpCameraViewer
 
                 if ((DateTime.Now - IdleSinceDateTime).TotalSeconds >= Const.IDLE_REDIRECT_DELAY)
                 {
-                    if ((_currentFrame.Item1 == Const.Frames.AddCamera || _currentFrame.Item1 == Const.Frames.Tiles)
+                    if (_currentFrame.Item1 == Const.Frames.AddCamera
                         && AreAnyCamerasAutomaticallyRecorder)
                     {
                         var page = ChangeFrame(Const.Frames.Tiles);
                         var pageTiles = (Tiles)page;
-                        pageTiles.UIMode = Const.UIMode.Tiles;
+                        pageTiles.UIMode = Const.UIMode.VideoWall;
                     }
                     else if (_currentFrame.Item1 == Const.Frames.LiveView && CamerasAutomaticallyRecorder != null && CamerasAutomaticallyRecorder.Count > 0)
                     {
@@ -478,12 +478,12 @@ namespace IpCameraViewer
                         {
                             return;
                         }
-                        // The camera being viewed is saved so the Tiles page can restore it when
-                        // it opens in Viewer mode.
+                        // The camera being viewed is saved so the Tiles page can restore it as the
+                        // big tile when it opens in OneToMany mode.
                         Properties.Settings.Default.SelectedCameraId = (long)_currentFrame.Item2;
                         var page = ChangeFrame(Const.Frames.Tiles);
                         var pageTiles = (Tiles)page;
-                        pageTiles.UIMode = Const.UIMode.Viewer;
+                        pageTiles.UIMode = Const.UIMode.OneToMany;
                     }
                 }
             }

@@ -2157,7 +2157,7 @@ namespace IpCameraViewer.Pages
         private void itemChangePath_Click(object sender, RoutedEventArgs e)
         {
             ParentWindow.IdleSinceDateTime = DateTime.Now;
-            ParentWindow.ChangeFrameAsync(Const.Frames.AddCamera, _cameraId);
+            ParentWindow.SwitchCameraSettingsFlyout(_cameraId, "Storage");
         }
 
         private void ItemShowRecordings_Click(object sender, RoutedEventArgs e)

@@ -665,7 +665,7 @@ namespace IpCameraViewer.Pages
 
 					if (removeLastTile)
 					{
-						ParentWindow.ChangeFrameAsync(Const.Frames.AddCamera);
+						ParentWindow.ChangeFrameAsync(Const.Frames.Tiles);
 					}
 				}
 			}
@@ -1939,7 +1939,7 @@ namespace IpCameraViewer.Pages
 								tile.ImageChanged -= Tile_ImageChanged;
 								// Engine destruction deferred to background
 								if (nextFrame != Const.Frames.LiveView
-								   && nextFrame != Const.Frames.AddCamera)
+								   && nextFrame != Const.Frames.Tiles)
 								{
 									tilesToDestroy.Add(tile);
 								}
@@ -2402,7 +2402,7 @@ namespace IpCameraViewer.Pages
 							if (tile.CameraId == camId)
 							{
 								// Engines of matching tiles are destroyed one at a time off the UI
-								// thread before the page goes to Welcome.
+								// thread before the wall reloads.
 								await Task.Run(() => tile.DestroyMediaEngine());
 								break;
 							}
@@ -2410,7 +2410,7 @@ namespace IpCameraViewer.Pages
 					}
 				}
 			}
-			mainWindow?.ChangeFrameAsync(Const.Frames.AddCamera);
+			mainWindow?.ChangeFrameAsync(Const.Frames.Tiles);
 		}
 
 

@@ -1607,6 +1607,15 @@ namespace IpCameraViewer.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Version {0}, the edition {1} and the address {2}.
+        /// </summary>
+        public static string MainWindow_AboutDialog_Message {
+            get {
+                return ResourceManager.GetString("MainWindow_AboutDialog_Message", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to AnyCam.
         /// </summary>
         public static string MainWindow_AboutAnyCam_Title {

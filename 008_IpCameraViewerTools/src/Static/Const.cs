@@ -173,7 +173,7 @@ namespace IpCameraViewer.Tools.Static
         /// <summary>Pages of the main window's frame; Settings.Page stores the byte value.</summary>
         public enum Frames : byte { Tiles = 0, AddCamera = 1, LiveView = 2, ImportTestCameras = 3, Archive = 4, EditArchive = 5 }
 
-        public enum UIMode { Default, ExactCamera, VideoWall, OneToMany, SlideShow, LiveView, Thumbs, Tiles, Viewer, Full, Edit,
+        public enum UIMode { Edit, Default, ExactCamera, VideoWall, OneToMany, SlideShow, LiveView, Thumbs, Tiles, Viewer, Full,
             MainScreenViewModeDefault, MainScreenViewMode40x30, MainScreenViewMode80x60, MainScreenViewMode20x15, MainScreenViewMode10x7 }
 
         public enum RecordingMode { NONE, MOTION_DETECTION, CONTINUE }
