@@ -74,6 +74,7 @@ namespace IpCameraViewer
                     Title = _cameraProperties.Name + ", " + IpCameraViewer.Properties.Resources.RemoteView_Settings;
                     _remoteViewBrowserControl.CameraId = CameraId;
                     _remoteViewTelegramControl.CameraId = CameraId;
+                    _remoteViewAndroidControl.CameraId = CameraId;
 
                     NotifyPropertyChanged(nameof(Camera));
                     NotifyPropertyChanged(nameof(CameraId));

@@ -7,12 +7,17 @@ using IpCameraViewer.Tools.Static;
 namespace IPCameraViewer.Tools
 {
     /// <summary>
-    /// Finds a camera's web page: HTTP on the camera's host, ports 80 and 8080.
+    /// Finds a camera's web page on the camera's host: HTTP on ports 80 and 8080, HTTPS on 443.
     /// </summary>
     public static class WebUiLocator
     {
-        private static readonly int[] _ports = { 80, 8080 };
-        private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(Const.COMMON_HTTP_DELAY) };
+        private static readonly (string Scheme, int Port)[] _addresses = { (Uri.UriSchemeHttp, 80), (Uri.UriSchemeHttp, 8080), (Uri.UriSchemeHttps, 443) };
+        // Cameras serve their pages with certificates of their own: any certificate will do to
+        // see that a page answers.
+        private static readonly HttpClient _httpClient = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator })
+        {
+            Timeout = TimeSpan.FromMilliseconds(Const.COMMON_HTTP_DELAY)
+        };
 
         /// <summary>
         /// The host of a camera address; null for a local camera or an address with none.
@@ -24,8 +29,8 @@ namespace IPCameraViewer.Tools
         }
 
         /// <summary>
-        /// The first address on the camera's host that answers HTTP (any status, a login page
-        /// too); null when none does.
+        /// The first address on the camera's host that answers HTTP or HTTPS (any status, a login
+        /// page too); null when none does.
         /// </summary>
         public static string TryDetectWebUi(string path)
         {
@@ -35,9 +40,9 @@ namespace IPCameraViewer.Tools
                 return null;
             }
 
-            foreach (int port in _ports)
+            foreach (var address in _addresses)
             {
-                string url = new UriBuilder(Uri.UriSchemeHttp, host, port).Uri.ToString();
+                string url = new UriBuilder(address.Scheme, host, address.Port).Uri.ToString();
                 try
                 {
                     using (_httpClient.Send(new HttpRequestMessage(HttpMethod.Get, url), HttpCompletionOption.ResponseHeadersRead))

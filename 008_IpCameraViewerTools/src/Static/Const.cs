@@ -64,7 +64,7 @@ namespace IpCameraViewer.Tools.Static
         public const int BUTTON_ANIMATION_DELAY = 500;
         public const int TIMEOUT_MOTION_DETECTED_IMAGE_SAVE = 1000;
         public const int TIMEOUT_MOTION_DETECTED_NOTIFICATION = 60000;
-        public const int TIMEOUT_FFMPEG_GET_FRAME = 10;
+        public const int TIMEOUT_FFMPEG_GET_FRAME = 10000;
         public const int VIDEO_RECORD_FINALIZATION_TIMEOUT = 1000;
         public static readonly int[] MOTION_DETECTION_CHECK_DELAY = { 100, 200, 300, 400, 500 };
 
