@@ -1607,7 +1607,9 @@ namespace IpCameraViewer.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Version {0}, the edition {1} and the address {2}.
+        ///   Looks up a localized string similar to Version {0}
+        ///{1}
+        ///{2}.
         /// </summary>
         public static string MainWindow_AboutDialog_Message {
             get {
