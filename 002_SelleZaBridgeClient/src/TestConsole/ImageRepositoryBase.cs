@@ -9,10 +9,10 @@ namespace SelleZa.Bridge.Client.TestConsole {
         public abstract byte[] GetByMotionDetected(string cameraId, string token = "");
 
         protected byte[] GetZippedFileBytes(string imagePath, string token) {
-            // Every call writes to the same temp folder and names the archive after the image, so
-            // two images with the same base name overwrite each other's archive.
+            // Every call writes to the same temp folder and names the archive after the image plus
+            // a unique suffix, so two images with the same base name get separate archives.
             var path = Path.Combine(System.IO.Path.GetTempPath(), "AnyCam", "Zip");
-            var filename = Path.Combine(path, Path.GetFileNameWithoutExtension(imagePath) + ".zip");
+            var filename = Path.Combine(path, Path.GetFileNameWithoutExtension(imagePath) + "_" + Guid.NewGuid().ToString("N") + ".zip");
             if (!Directory.Exists(path)) {
                 Directory.CreateDirectory(path);
             }
