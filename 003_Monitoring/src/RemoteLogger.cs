@@ -79,7 +79,7 @@ namespace Monitoring
                     try  
                     {
                         _lastSendDateTime = DateTime.Now;  
-                        Message(x.Message, x.StackTrace);
+                        Message("error", x.StackTrace == null ? null : type + Environment.NewLine + x.StackTrace);
                     }  
                     catch  
                     {
