@@ -277,9 +277,12 @@ namespace IpCameraViewer.Control
         private bool CheckDataValid(TextBox sender)
         {
             bool valid = true;
-            // Writing the trimmed text raises TextChanged once; the second pass finds nothing to
-            // trim, so it ends there.
-            _path.Text = _path.Text.Trim();
+            // Skipped while the path itself is being typed; writing the trimmed text raises
+            // TextChanged once, and that pass comes from the path box, so it ends there.
+            if (sender != _path)
+            {
+                _path.Text = _path.Text.Trim();
+            }
 
             string message = string.Empty;
 
