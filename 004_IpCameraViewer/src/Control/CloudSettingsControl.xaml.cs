@@ -227,8 +227,16 @@ namespace IpCameraViewer.Control
                 if (cam.Id == _cameraId) continue;
                 if (cam.CloudType != Const.CloudType.NONE && cam.CloudKey == ServiceKey.Trim())
                 {
-                    _labelKeyUsedWarning_YouTube.Text = string.Format(IpCameraViewer.Properties.Resources.CloudSettingsControl_TheKeyIsAlreadyUsedByLabel, cam.Name);
-                    _panelKeyUsedWarning_YouTube.Visibility = Visibility.Visible;
+                    if (_cloudType == Const.CloudType.GARMIN)
+                    {
+                        _labelKeyUsedWarning_Facebook.Text = string.Format(IpCameraViewer.Properties.Resources.CloudSettingsControl_TheKeyIsAlreadyUsedByLabel, cam.Name);
+                        _panelKeyUsedWarning_Facebook.Visibility = Visibility.Visible;
+                    }
+                    else
+                    {
+                        _labelKeyUsedWarning_YouTube.Text = string.Format(IpCameraViewer.Properties.Resources.CloudSettingsControl_TheKeyIsAlreadyUsedByLabel, cam.Name);
+                        _panelKeyUsedWarning_YouTube.Visibility = Visibility.Visible;
+                    }
                     break;
                 }
             }
@@ -307,7 +315,7 @@ namespace IpCameraViewer.Control
                 // Returning to the saved service restores its saved values. Example: saved YouTube
                 // key K, switch to Facebook (empty box), then back to YouTube, and the box shows K
                 // again.
-                if (_cloudType == _cameraProperties.CloudType)
+                if (_cameraProperties != null && _cloudType == _cameraProperties.CloudType)
                 {
                     ServiceKey = _cameraProperties.CloudKey;
                     ServiceHomePage = _cameraProperties.CloudPageUrl;
@@ -358,6 +366,7 @@ namespace IpCameraViewer.Control
             {
                 ParentWindow.ShowError(ex);
                 Logger.Error(ex);
+                return false;
             }
             return true;
         }
