@@ -130,6 +130,7 @@ namespace IpCameraViewer.Control
         {
             // Buttons stay disabled while the pan/tilt and zoom ranges and subscriptions are set
             // up, then return to the state passed to the constructor.
+            bool ptzEnabled = _ptzEnabled;
             EnablePTZButtons(false); // Блокируем PTZ кнопки до инициализации.
 
             try
@@ -151,7 +152,7 @@ namespace IpCameraViewer.Control
 
                 InitDirectionMove();
 
-                EnablePTZButtons(_ptzEnabled); // Возвращаем состояние кнопок.
+                EnablePTZButtons(ptzEnabled); // Возвращаем состояние кнопок.
             }
             catch (Exception e)
             {
@@ -302,7 +303,11 @@ namespace IpCameraViewer.Control
                             else if (direction == Directions.Home)
                                 do_home = true;
                             else if (direction == Directions.Preset)
+                            {
                                 do_preset = true;
+                                direction = Directions.Initial;
+                                prev_dir = Directions.Initial;
+                            }
                             else
                             {
                                 // The velocity is copied into a fresh PTZSpeed so the network call
@@ -320,9 +325,9 @@ namespace IpCameraViewer.Control
                                     vel.panTilt.y = speed.panTilt.y;
                                 }
                                 // prev_dir is set inside the lock for moves, but for Stop only
-                                // after Stop() returns, and Home and Preset never set it; those
-                                // two are resent on every pass until another button changes
-                                // direction.
+                                // after Stop() returns, and Home never sets it; Home is resent on
+                                // every pass until another button changes direction, while Preset
+                                // is sent once and then resets direction to Initial.
                                 prev_dir = direction;
                                 do_move = true;
                             }
