@@ -33,7 +33,7 @@ namespace IpCameraViewer.Control
         private void BlankBrowser_MouseDown(object sender, MouseButtonEventArgs e)
         {
             AnimateBlankBrowser();
-            LaunchBrowser(RemoteLink);
+            LaunchBrowser();
         }
 
         private void Browser_MouseDown(object sender, MouseButtonEventArgs e)
@@ -79,7 +79,7 @@ namespace IpCameraViewer.Control
         }
 
         /// <summary>
-        /// Both callers pass RemoteLink, which can be null. Process.Start throws on that, and the
+        /// Browser_MouseDown passes RemoteLink, which can be null. Process.Start throws on that, and the
         /// catch only logs it.
         /// </summary>
         private void LaunchBrowser(string link = "http:")
