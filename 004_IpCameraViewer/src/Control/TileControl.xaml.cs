@@ -90,7 +90,7 @@ namespace IpCameraViewer.Control
                                 MediaUtils.IsDateTimeAllowed(_cameraProperties.RecordingSchedule, DateTime.Now)))
                               || (_cameraProperties.RecordingMode == Const.RecordingMode.NONE &&
                                   Properties.Settings.Default.RecordedCameras != null &&
-                                  Properties.Settings.Default.RecordedCameras.Contains(_cameraProperties.Id + ";"));
+                                  (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + _cameraProperties.Id + ";"));
 
             // The scheduler subscription is made here and again in Tile_Loaded, but only while the
             // field is null. Unloaded unsubscribes and nulls it, so a reload resubscribes once and
@@ -1265,10 +1265,10 @@ namespace IpCameraViewer.Control
         {
             try
             {
-                // The stop is keyed on badge visibility. IsVisible is true only while the badge
-                // and the tile are actually displayed. The badges are cleared before the recording
-                // is finished, so a second call made while finishing does nothing.
-                if (_rectScheduleRec.IsVisible || _rectVideoMotionRec.IsVisible || _rectVideoRec.IsVisible)
+                // The stop is keyed on badge visibility. The badges' own Visibility is read, so
+                // it holds even while the tile is not displayed. The badges are cleared before the
+                // recording is finished, so a second call made while finishing does nothing.
+                if (_rectScheduleRec.Visibility == Visibility.Visible || _rectVideoMotionRec.Visibility == Visibility.Visible || _rectVideoRec.Visibility == Visibility.Visible)
                 {
                     if (!_isViewOnly)
                     {
