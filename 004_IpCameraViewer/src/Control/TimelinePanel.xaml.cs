@@ -240,12 +240,14 @@ namespace IpCameraViewer.Control
                 }
             }
 
-            // Both limits become DateTime.MinValue only when nothing is found on either side.
-            // SetCurrentDayTime reads that as "use the whole day". If only one side is found, the
-            // other limit keeps its previous value.
-            if (!isMinDatetimeFind && !isMaxDatetimeFind)
+            // A limit that is not found becomes DateTime.MinValue.
+            // SetCurrentDayTime reads that as "use the whole day".
+            if (!isMinDatetimeFind)
             {
                 MinDayTime = DateTime.MinValue;
+            }
+            if (!isMaxDatetimeFind)
+            {
                 MaxDayTime = DateTime.MinValue;
             }
         }
