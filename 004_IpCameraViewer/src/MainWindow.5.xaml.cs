@@ -132,7 +132,7 @@ namespace IpCameraViewer
 
                 if (Properties.Settings.Default.RecordedCameras != null && Properties.Settings.Default.RecordedCameras.Contains(id + ";"))
                 {
-                    Properties.Settings.Default.RecordedCameras = Properties.Settings.Default.RecordedCameras.Replace(id + ";", "");
+                    Properties.Settings.Default.RecordedCameras = string.Join(";", Properties.Settings.Default.RecordedCameras.Split(';').Where(p => p != id.ToString()));
                     setSettings = true;
                 }
 
