@@ -669,11 +669,9 @@ namespace IpCameraViewer
                     }
 
                     var isRemoteStreamOk = false;
-                    // result stays null when building the URL or fetching the metrics throws, so
-                    // reading Status here throws. That exception leaves the loop and reaches the
-                    // tick handler's catch, and no restart is raised for the cameras already
-                    // collected this tick.
-                    switch (result.Status)
+                    // result stays null when building the URL or fetching the metrics throws; no
+                    // case then matches and the stream is treated as not OK.
+                    switch (result?.Status)
                     {
                         case MediaUtils.StreamStatus.Success:
                             Console.WriteLine($"Битрейт: {result.Bitrate} bps, efps: {result.EffectiveFps}");
@@ -774,9 +772,9 @@ namespace IpCameraViewer
             _isCloudConnecting = true;
 
             // The whole connect attempt, including building the camera list, is bounded by
-            // NETWORK_CHECK_TIMEOUT, which is used here as seconds.
+            // NETWORK_CHECK_TIMEOUT, which is used here as milliseconds.
             var cts = new System.Threading.CancellationTokenSource(
-                TimeSpan.FromSeconds(Const.NETWORK_CHECK_TIMEOUT));
+                TimeSpan.FromMilliseconds(Const.NETWORK_CHECK_TIMEOUT));
 
             Task.Run(async () =>
             {
