@@ -1434,7 +1434,7 @@ namespace IpCameraViewer
                                     qscale = 7;  // Medium quality
                                 }
 
-                                Utils.EncodeVideo(filePath, pathDest, cameraProperties.RecordingBitRate, cameraProperties.RecordingFrameRate, filterGraph, qscale);
+                                Utils.EncodeVideo(calmDownFilePath, pathDest, cameraProperties.RecordingBitRate, cameraProperties.RecordingFrameRate, filterGraph, qscale, filePath);
 
                                 // Marked in progress only after the call returns. Later passes
                                 // then take the isCopyingStarted branch for this file.

@@ -132,11 +132,12 @@ namespace MediaStreamProcessor
 
         /// <summary>
         /// Encodes a recording to H.264 in the background. qscale 3 (best) to 10 (smallest) gives
-        /// x264's constant rate factor 21 to 28; the bit rate is its cap.
+        /// x264's constant rate factor 21 to 28; the bit rate is its cap. The source may be a copy
+        /// of the recording, whose path recordingPath gives for the done marker.
         /// </summary>
-        public static void EncodeVideo(string sourcePath, string destinationPath, int bitRate, int frameRate, string filterGraph, int qscale)
+        public static void EncodeVideo(string sourcePath, string destinationPath, int bitRate, int frameRate, string filterGraph, int qscale, string recordingPath)
         {
-            MarkWhenDone(sourcePath, StartEncoder($"-i \"{sourcePath}\" -vf \"{filterGraph}\" -r {frameRate} -c:v libx264 -preset veryfast " +
+            MarkWhenDone(recordingPath, StartEncoder($"-i \"{sourcePath}\" -vf \"{filterGraph}\" -r {frameRate} -c:v libx264 -preset veryfast " +
                                                   $"-crf {18 + qscale} -maxrate {bitRate}k -bufsize {2 * bitRate}k -c:a aac -movflags +faststart \"{destinationPath}\""));
         }
 
