@@ -659,6 +659,11 @@ namespace IpCameraViewer.Pages
             {
                 try
                 {
+                    if (args.Error != null)
+                    {
+                        Logger.Error(args.Error);
+                        return;
+                    }
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         var flag = (bool)args.Result;
@@ -1214,7 +1219,7 @@ namespace IpCameraViewer.Pages
                 // a user change.
                 if (_calendar.Visibility != Visibility.Visible)
                 {
-                    SelectedDate = lastDate;
+                    SelectedDate = Records[Records.Count() - 1].GetCreated().Date;
                     _calendar.SelectedDatesChanged += _calendar_SelectedDatesChanged;
                     _calendar.Visibility = Visibility.Visible;
                 }
@@ -1259,6 +1264,12 @@ namespace IpCameraViewer.Pages
 
 
             _calendar.BlackoutDates.Clear();
+            // A selected day without recordings moves to the last record's start day before
+            // blackout ranges are added.
+            if (_calendar.SelectedDate.HasValue && !datesTotal.Contains(_calendar.SelectedDate.Value.Date) && Records.Count() > 0)
+            {
+                _calendar.SelectedDate = Records[Records.Count() - 1].GetCreated().Date;
+            }
             if (datesTotal.Count() > 0)
             {
                 DateTime prevDate = Records[0].GetCreated().Date;
