@@ -75,6 +75,7 @@ namespace IpCameraViewer.Pages
             catch (Exception ex)
             {
                 this.ParentWindow.ShowError(ex);
+                return;
             }
 
             (Application.Current.MainWindow as MainWindow).ChangeFrame(Const.Frames.LiveView, _cameraId);
