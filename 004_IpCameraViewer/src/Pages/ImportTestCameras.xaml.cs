@@ -114,6 +114,9 @@ namespace IpCameraViewer.Pages
 
 		async void StopDispatcher()
 		{
+			if (_isLeaving)
+				return;
+			_isLeaving = true;
 			_dispatcherTimer.Stop();
 			_dispatcherTimer.IsEnabled = false;
 			ParentWindow.ChangeFrameAsync(Const.Frames.Tiles);
@@ -130,6 +133,9 @@ namespace IpCameraViewer.Pages
 		async void _buttonInterrupt_Click(object sender, RoutedEventArgs e)
 		{
 			_buttonInterrupt.IsEnabled = false;
+			_isLeaving = true;
+			if (_dispatcherTimer != null)
+				_dispatcherTimer.Stop();
 			_panelProgressBar.Visibility = Visibility.Collapsed;
 			if (_backgroundWorker != null)
 				try { _backgroundWorker.CancelAsync(); }
