@@ -582,8 +582,9 @@ namespace IpCameraViewer.Pages
                                 profiles = onvifEngine.Profiles;
                             }
 
-                            //let's remember the profile name and the stream uri and the track count and go anyway
-                            if (string.IsNullOrEmpty(_cameraProperties.ProfileName) && !string.IsNullOrEmpty(uri) && profiles != null && profiles[profileLastIndex] != null)
+                            //let's remember the profile name and the stream uri and the track count once video is found
+                            if (string.IsNullOrEmpty(_cameraProperties.ProfileName) && !string.IsNullOrEmpty(uri) && profiles != null && profiles[profileLastIndex] != null
+                                && (audioExists == FFprobeChecker.RTSP_VIDEO_SOUND || audioExists == FFprobeChecker.RTSP_VIDEO_WITHOUT_SOUND))
                             {
                                 _cameraProperties.ProfileName = profiles[profileLastIndex].name;
                                 _cameraProperties.AuxValue = uri;
@@ -2187,7 +2188,7 @@ namespace IpCameraViewer.Pages
             }
             else
             {
-                ParentWindow.ShowWarning(string.Format(Properties.Resources.Archive_PathNotFound_Warning, screenShotPath.FullName));
+                ParentWindow.ShowWarning(string.Format(Properties.Resources.Archive_PathNotFound_Warning, screenShotPath?.FullName ?? "null"));
             }
         }
 
@@ -2202,7 +2203,7 @@ namespace IpCameraViewer.Pages
             }
             else
             {
-                ParentWindow.ShowWarning(string.Format(Properties.Resources.Archive_PathNotFound_Warning, eventsPath.FullName));
+                ParentWindow.ShowWarning(string.Format(Properties.Resources.Archive_PathNotFound_Warning, eventsPath?.FullName ?? "null"));
             }
         }
 
@@ -2232,7 +2233,7 @@ namespace IpCameraViewer.Pages
             else
             {
                 IsRecordUnaccessable = true;
-                ParentWindow.ShowWarning(string.Format(Properties.Resources.Archive_PathNotFound_Warning, videoPath.FullName));
+                ParentWindow.ShowWarning(string.Format(Properties.Resources.Archive_PathNotFound_Warning, videoPath?.FullName ?? "null"));
             }
         }
 
@@ -2441,8 +2442,8 @@ namespace IpCameraViewer.Pages
             try                
             {                
                 // The REC badge is the sign that this page considers recording active; when
-                // hidden, no stop is sent to the engine.
-                if (_rectVideoRec.IsVisible)
+                // collapsed, no stop is sent to the engine.
+                if (_rectVideoRec.Visibility != Visibility.Collapsed)
                 {
                     if (!IsViewOnly)
                     {
