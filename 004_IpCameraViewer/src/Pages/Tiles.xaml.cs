@@ -2588,7 +2588,7 @@ namespace IpCameraViewer.Pages
 						}
 						else
 						{
-							tile.StopRecordingAsync(tile.MediaEngine.VideoRecorder);
+							if (tile.MediaEngine != null) tile.StopRecordingAsync(tile.MediaEngine.VideoRecorder);
 						}
 					}
 				}
