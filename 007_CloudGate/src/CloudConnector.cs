@@ -298,23 +298,26 @@ namespace CloudGate
 
         /// <summary>
         /// Creates the entry on first use with LastTimeUserNotified at MinValue, so a camera's
-        /// first motion event is never throttled. Not synchronized.
+        /// first motion event is never throttled. Synchronized on the dictionary.
         /// </summary>
         public static MotionDetectedArguments GetCameraMotionDetectedArguments(string cameraId)
         {
             MotionDetectedArguments motionDetectedArguments;
-            if (_motionDetectedObjects.ContainsKey(cameraId))
+            lock (_motionDetectedObjects)
             {
-                motionDetectedArguments = _motionDetectedObjects[cameraId];
-            }
-            else
-            {
-                motionDetectedArguments = new MotionDetectedArguments()
+                if (_motionDetectedObjects.ContainsKey(cameraId))
                 {
-                    BytesZippedImageWidthMotion = null,
-                    LastTimeUserNotified = DateTime.MinValue
-                };
-                _motionDetectedObjects.Add(cameraId, motionDetectedArguments);
+                    motionDetectedArguments = _motionDetectedObjects[cameraId];
+                }
+                else
+                {
+                    motionDetectedArguments = new MotionDetectedArguments()
+                    {
+                        BytesZippedImageWidthMotion = null,
+                        LastTimeUserNotified = DateTime.MinValue
+                    };
+                    _motionDetectedObjects.Add(cameraId, motionDetectedArguments);
+                }
             }
             return motionDetectedArguments;
         }
