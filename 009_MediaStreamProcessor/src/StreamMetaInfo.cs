@@ -47,5 +47,22 @@ namespace MediaStreamProcessor
                    PixelFormat == o.PixelFormat &&
                    CodecId.ToString().Equals(o.CodecId.ToString());
         }
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (UrlHash != null ? UrlHash.GetHashCode() : 0);
+                hash = hash * 31 + StreamIndex;
+                hash = hash * 31 + QualityLevel;
+                hash = hash * 31 + (IsFisheye ? 1 : 0);
+                hash = hash * 31 + Width;
+                hash = hash * 31 + Height;
+                hash = hash * 31 + PixelFormat;
+                hash = hash * 31 + CodecId.ToString().GetHashCode();
+                return hash;
+            }
+        }
     }
 }
