@@ -785,7 +785,10 @@ namespace MediaStreamProcessor
             get
             {
                 // A new array, but it holds the same chunk objects as the buffer.
-                return _chunksBuffer.ToArray();
+                lock (_bufferLock)
+                {
+                    return _chunksBuffer.ToArray();
+                }
             }
         }
 
