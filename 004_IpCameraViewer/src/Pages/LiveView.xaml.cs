@@ -901,7 +901,7 @@ namespace IpCameraViewer.Pages
                     (_cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE && (!_cameraProperties.IsRecordingScheduleSet || 
                     MediaUtils.IsDateTimeAllowed(_cameraProperties.RecordingSchedule, DateTime.Now)) 
                     || _cameraProperties.RecordingMode == Const.RecordingMode.NONE && Properties.Settings.Default.RecordedCameras != null 
-                    && Properties.Settings.Default.RecordedCameras.Contains(_cameraProperties.Id + ";")))
+                    && (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + _cameraProperties.Id + ";")))
                 {
                     await StartRecordingAsync();
                 }
@@ -2348,8 +2348,8 @@ namespace IpCameraViewer.Pages
                 if (_cameraProperties.RecordingMode == Const.RecordingMode.NONE && _buttonVideoRec.IsChecked == true)
                 {
                     // RecordedCameras is a list of ids each followed by ';', e.g. "3;17;". The
-                    // check and removal use the same "id;" token.
-                    if (Properties.Settings.Default.RecordedCameras == null || !Properties.Settings.Default.RecordedCameras.Contains(_cameraProperties.Id + ";"))
+                    // check and removal match the whole id, so "3" is not found in "13;".
+                    if (Properties.Settings.Default.RecordedCameras == null || !(";" + Properties.Settings.Default.RecordedCameras).Contains(";" + _cameraProperties.Id + ";"))
                     {
                         if (Properties.Settings.Default.RecordedCameras.IsNullOrEmpty())
                         {
@@ -2364,11 +2364,9 @@ namespace IpCameraViewer.Pages
                 }
                 else if (_buttonVideoRec.IsChecked == false)
                 {
-                    if (Properties.Settings.Default.RecordedCameras != null && Properties.Settings.Default.RecordedCameras.Contains(_cameraProperties.Id + ";"))
+                    if (Properties.Settings.Default.RecordedCameras != null && (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + _cameraProperties.Id + ";"))
                     {
-                        // Removing "id;" by text can also match the end of a longer id, e.g. "3;"
-                        // inside "13;".
-                        Properties.Settings.Default.RecordedCameras = Properties.Settings.Default.RecordedCameras.Replace(_cameraProperties.Id + ";", "");
+                        Properties.Settings.Default.RecordedCameras = string.Join(";", Properties.Settings.Default.RecordedCameras.Split(';').Where(p => p != _cameraProperties.Id.ToString()));
                         Properties.Settings.Default.Save();
                     }
                 }
