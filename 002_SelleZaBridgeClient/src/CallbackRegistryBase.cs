@@ -17,7 +17,7 @@ namespace SelleZa.Bridge.Client
 			string tempPath = Path.GetTempPath();
 
 			string tempFolder = Path.Combine(tempPath, "AnyCam", "Zip");
-			string zipPath = Path.Combine(tempFolder, Path.GetFileNameWithoutExtension(imagePath) + ".zip");
+			string zipPath = Path.Combine(tempFolder, Path.GetFileNameWithoutExtension(imagePath) + "_" + Guid.NewGuid().ToString("N") + ".zip");
 
 			if (!Directory.Exists(tempFolder))
 			{
