@@ -168,6 +168,7 @@ namespace IpCameraViewer.Control
             {
                 ParentWindow.ShowError(ex);
                 Monitoring.Logger.Error(ex);
+                return false;
             }
             return true;
         }

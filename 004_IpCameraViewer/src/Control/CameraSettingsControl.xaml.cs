@@ -264,6 +264,7 @@ namespace IpCameraViewer.Control
             {
                 ParentWindow.ShowError(ex);
                 Logger.Error(ex);
+                return false;
             }
             return true;
         }

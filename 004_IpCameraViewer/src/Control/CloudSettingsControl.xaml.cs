@@ -325,9 +325,9 @@ namespace IpCameraViewer.Control
         }
 
         /// <summary>
-        /// Returns false when nothing is loaded, nothing changed, or the input is invalid; invalid
-        /// input also shows the warning. The key is saved trimmed, because CheckDataValid trims it
-        /// in place.
+        /// Returns false when nothing is loaded, nothing changed, the input is invalid or saving
+        /// throws; invalid input also shows the warning. The key is saved trimmed, because
+        /// CheckDataValid trims it in place.
         /// </summary>
         public bool Save()
         {

@@ -480,9 +480,9 @@ namespace IpCameraViewer.Control
         }
 
         /// <summary>
-        /// Returns false when no camera is loaded, nothing changed, or the licence check fails. The
-        /// recording mode is copied from the radios only here. Without a schedule, the stored list
-        /// is emptied.
+        /// Returns false when no camera is loaded, nothing changed, the licence check fails or saving
+        /// throws. The recording mode is copied from the radios only here. Without a schedule, the
+        /// stored list is emptied.
         /// </summary>
         public bool Save()
         {
@@ -515,6 +515,7 @@ namespace IpCameraViewer.Control
             {
                 ParentWindow.ShowError(e);
                 Logger.Error(e);
+                return false;
             }
 
             return true;
