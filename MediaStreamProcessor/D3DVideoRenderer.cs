@@ -104,7 +104,7 @@ namespace MediaStreamProcessor
                         // Copies only the visible row width of 4-byte pixels, with the surface
                         // pitch as the destination limit. Plane 0 is assumed to already hold
                         // 4-byte pixels matching A8R8G8B8 at the constructor's size.
-                        Buffer.MemoryCopy(framePtr, surfacePtr, surfaceStride, (long)_width * 4);
+                        Buffer.MemoryCopy(framePtr, surfacePtr, surfaceStride, _width * 4);
                         // Rows advance by their own strides, since FFmpeg line padding and the
                         // surface pitch can differ; for example, 1920 pixels need 7680 bytes but
                         // either row may be longer.
