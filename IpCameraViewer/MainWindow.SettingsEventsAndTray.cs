@@ -130,9 +130,9 @@ namespace IpCameraViewer
             {
                 bool setSettings = false;
 
-                if (Properties.Settings.Default.RecordedCameras != null && (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + id + ";"))
+                if (MediaUtils.IsRecordedCamera(id))
                 {
-                    Properties.Settings.Default.RecordedCameras = string.Join(";", Properties.Settings.Default.RecordedCameras.Split(';').Where(p => p != id.ToString()));
+                    MediaUtils.RemoveRecordedCamera(id);
                     setSettings = true;
                 }
 
@@ -473,7 +473,7 @@ namespace IpCameraViewer
                 {
                     foreach (var f in _listCameras)
                     {
-                        if (!string.IsNullOrEmpty(f.ArchivePath) && (f.RecordingMode == RecordingMode.NONE || f.RecordingMode == RecordingMode.CONTINUE || f.IsRecordingScheduleSet || (f.RecordingMode == RecordingMode.MOTION_DETECTION && (Properties.Settings.Default.RecordedCameras != null && (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + f.Id + ";")))) && (cameraId == f.Id || cameraId == -1))
+                        if (!string.IsNullOrEmpty(f.ArchivePath) && (f.RecordingMode == RecordingMode.NONE || f.RecordingMode == RecordingMode.CONTINUE || f.IsRecordingScheduleSet || (f.RecordingMode == RecordingMode.MOTION_DETECTION && MediaUtils.IsRecordedCamera(f.Id))) && (cameraId == f.Id || cameraId == -1))
                         {
                             var pathRoot = Path.GetPathRoot(f.ArchivePath);
                             driveNames.Add(pathRoot.Replace(":\\", String.Empty));

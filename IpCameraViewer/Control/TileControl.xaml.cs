@@ -89,8 +89,7 @@ namespace IpCameraViewer.Control
                                (!_cameraProperties.IsRecordingScheduleSet ||
                                 MediaUtils.IsDateTimeAllowed(_cameraProperties.RecordingSchedule, DateTime.Now)))
                               || (_cameraProperties.RecordingMode == Const.RecordingMode.NONE &&
-                                  Properties.Settings.Default.RecordedCameras != null &&
-                                  (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + _cameraProperties.Id + ";"));
+                                  MediaUtils.IsRecordedCamera(_cameraProperties.Id));
 
             // The scheduler subscription is made here and again in Tile_Loaded, but only while the
             // field is null. Unloaded unsubscribes and nulls it, so a reload resubscribes once and

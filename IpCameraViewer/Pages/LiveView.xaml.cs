@@ -900,8 +900,7 @@ namespace IpCameraViewer.Pages
                     !_mediaEngine.IsVideoRecordOn && _mediaEngine.VideoRecorder?.IsVideoRecorded == false && !ParentWindow.StartupOptions.IsRecordStarted) ||
                     (_cameraProperties.RecordingMode == Const.RecordingMode.CONTINUE && (!_cameraProperties.IsRecordingScheduleSet || 
                     MediaUtils.IsDateTimeAllowed(_cameraProperties.RecordingSchedule, DateTime.Now)) 
-                    || _cameraProperties.RecordingMode == Const.RecordingMode.NONE && Properties.Settings.Default.RecordedCameras != null 
-                    && (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + _cameraProperties.Id + ";")))
+                    || _cameraProperties.RecordingMode == Const.RecordingMode.NONE && MediaUtils.IsRecordedCamera(_cameraProperties.Id)))
                 {
                     await StartRecordingAsync();
                 }
@@ -2347,9 +2346,7 @@ namespace IpCameraViewer.Pages
 
                 if (_cameraProperties.RecordingMode == Const.RecordingMode.NONE && _buttonVideoRec.IsChecked == true)
                 {
-                    // RecordedCameras is a list of ids each followed by ';', e.g. "3;17;". The
-                    // check and removal match the whole id, so "3" is not found in "13;".
-                    if (Properties.Settings.Default.RecordedCameras == null || !(";" + Properties.Settings.Default.RecordedCameras).Contains(";" + _cameraProperties.Id + ";"))
+                    if (!MediaUtils.IsRecordedCamera(_cameraProperties.Id))
                     {
                         if (Properties.Settings.Default.RecordedCameras.IsNullOrEmpty())
                         {
@@ -2364,9 +2361,9 @@ namespace IpCameraViewer.Pages
                 }
                 else if (_buttonVideoRec.IsChecked == false)
                 {
-                    if (Properties.Settings.Default.RecordedCameras != null && (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + _cameraProperties.Id + ";"))
+                    if (MediaUtils.IsRecordedCamera(_cameraProperties.Id))
                     {
-                        Properties.Settings.Default.RecordedCameras = string.Join(";", Properties.Settings.Default.RecordedCameras.Split(';').Where(p => p != _cameraProperties.Id.ToString()));
+                        MediaUtils.RemoveRecordedCamera(_cameraProperties.Id);
                         Properties.Settings.Default.Save();
                     }
                 }

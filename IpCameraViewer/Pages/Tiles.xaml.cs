@@ -202,7 +202,7 @@ namespace IpCameraViewer.Pages
 				{
 					if (tile.RecordingMode == RecordingMode.NONE)
 					{
-						if (!(";" + Properties.Settings.Default.RecordedCameras).Contains(";" + tile.CameraId.ToString() + ";"))
+						if (!MediaUtils.IsRecordedCamera(tile.CameraId))
 						{
 							_buttonRecordSwitch.IsChecked = false;
 							break;
@@ -832,7 +832,7 @@ namespace IpCameraViewer.Pages
 							 MediaUtils.IsDateTimeAllowed(cameraProperties.RecordingSchedule, DateTime.Now))
 						   ||
 						  tile.RecordingMode == RecordingMode.NONE && recorder != null &&
-						 !recorder.IsVideoRecorded && (tile.IsVideoRecordOn || (_buttonRecordSwitch.IsChecked.GetValueOrDefault() || (Properties.Settings.Default.RecordedCameras != null && (";" + Properties.Settings.Default.RecordedCameras).Contains(";" + tile.CameraId.ToString() + ";")))))
+						 !recorder.IsVideoRecorded && (tile.IsVideoRecordOn || (_buttonRecordSwitch.IsChecked.GetValueOrDefault() || MediaUtils.IsRecordedCamera(tile.CameraId))))
 						{
 							await tile.StartRecordingAsync();
 						}
