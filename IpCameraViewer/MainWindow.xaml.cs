@@ -617,7 +617,8 @@ namespace IpCameraViewer
             if(MediaUtils.GetAllowedNumberOfCameras(LicenseEdition) > MediaUtils.ActiveCount(Cameras))
             {
                 // The timer stays stopped while a scan runs so ticks do not queue up behind it. It
-                // is restarted from _bgWorkerPing_RunWorkerCompleted, or right away when no scan started.
+                // is restarted from _bgWorkerPing_RunWorkerCompleted, or right away when no scan
+                // started.
                 _dispatcherPing.Stop();
                 _dispatcherPing.IsEnabled = false;
                 if(!_isClosing) PingWholeLAN();

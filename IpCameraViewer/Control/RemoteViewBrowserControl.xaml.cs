@@ -79,8 +79,8 @@ namespace IpCameraViewer.Control
         }
 
         /// <summary>
-        /// Browser_MouseDown passes RemoteLink, which can be null. Process.Start throws on that, and the
-        /// catch only logs it.
+        /// Browser_MouseDown passes RemoteLink, which can be null. Process.Start throws on that, and
+        /// the catch only logs it.
         /// </summary>
         private void LaunchBrowser(string link = "http:")
         {
