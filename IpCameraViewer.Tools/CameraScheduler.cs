@@ -59,14 +59,13 @@ namespace IpCameraViewer.Tools
 		{
 			try
 			{
-				// A missing or disabled camera returns before RemoveJobs, so jobs already
-				// scheduled for it remain.
+				// Old jobs go first so a changed timetable does not leave stale triggers behind, and
+				// a missing or disabled camera keeps none.
+				RemoveJobs();
+
 				var cameraProperties = CameraProperties.GetInstance(cameraId, true);
 				if ((cameraProperties == null) || (!cameraProperties.IsEnabled))
 					return;
-
-				// Old jobs go first so a changed timetable does not leave stale triggers behind.
-				RemoveJobs();
 
 				if (cameraProperties.IsRecordingScheduleSet == false)
 					return;
