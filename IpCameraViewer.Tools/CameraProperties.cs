@@ -841,25 +841,27 @@ namespace IpCameraViewer.Tools
 
         public void Remove()
         {
-            try
+            lock (ConfigFileLock)
             {
-                XDocument config = XDocument.Load(Const.ConfigFilePath);
-
-                XElement element = MediaUtils.GetElementById(config, Id);
-
-                if (element != null)
+                try
                 {
-                    element.Remove();
+                    XDocument config = XDocument.Load(Const.ConfigFilePath);
 
-                    config.Save(Const.ConfigFilePath);
+                    XElement element = MediaUtils.GetElementById(config, Id);
+
+                    if (element != null)
+                    {
+                        element.Remove();
+
+                        config.Save(Const.ConfigFilePath);
+                    }
+                }
+                catch (Exception ex) { Logger.Error(ex); }
+                finally
+                {
+                    ClearCache();
                 }
             }
-            catch (Exception ex) { Logger.Error(ex); }
-            finally
-            {
-                ClearCache();
-            }
-
         }
 
         public void SaveWebUi()
