@@ -195,13 +195,13 @@ namespace IpCameraViewer.Control
         #region SUBSCRIBE
         private void InitDirectionMove()
         {
-            // Every arrow, home and zoom button shares one release handler, so letting go of any
-            // of them sets direction to Stop.
+            // Every arrow and zoom button shares one release handler, so letting go of any of them
+            // sets direction to Stop. Home, like Go preset, is not stopped on release.
             disposables.Add(Observable // остановка вращения камеры, когда кнопка отпущена
                 .Merge(
                     Observable.FromEventPattern(_btnUp, "PreviewMouseUp"), Observable.FromEventPattern(_btnRight, "PreviewMouseUp"),
                     Observable.FromEventPattern(_btnDown, "PreviewMouseUp"), Observable.FromEventPattern(_btnLeft, "PreviewMouseUp"),
-                    Observable.FromEventPattern(_btnHome, "PreviewMouseUp"), Observable.FromEventPattern(_btnZoomOut, "PreviewMouseUp"),
+                    Observable.FromEventPattern(_btnZoomOut, "PreviewMouseUp"),
                     Observable.FromEventPattern(_btnZoomIn, "PreviewMouseUp")
                 )
                 .Subscribe(onstop => { StopMoving(); })
@@ -301,7 +301,11 @@ namespace IpCameraViewer.Control
                             if (direction == Directions.Stop)
                                 do_stop = true;
                             else if (direction == Directions.Home)
+                            {
                                 do_home = true;
+                                direction = Directions.Initial;
+                                prev_dir = Directions.Initial;
+                            }
                             else if (direction == Directions.Preset)
                             {
                                 do_preset = true;
@@ -325,9 +329,8 @@ namespace IpCameraViewer.Control
                                     vel.panTilt.y = speed.panTilt.y;
                                 }
                                 // prev_dir is set inside the lock for moves, but for Stop only
-                                // after Stop() returns, and Home never sets it; Home is resent on
-                                // every pass until another button changes direction, while Preset
-                                // is sent once and then resets direction to Initial.
+                                // after Stop() returns; Home and Preset are sent once and then
+                                // reset direction to Initial.
                                 prev_dir = direction;
                                 do_move = true;
                             }
