@@ -2157,9 +2157,9 @@ namespace IpCameraViewer.Pages
         }
 
         /// <summary>
-        /// When the displayed time crosses midnight, the calendar moves to the new day. For
-        /// example, a record started at 23:59:30 at position 45 s shows 00:00:15 and selects the
-        /// next day, which refreshes CurrentDayRecords.
+        /// When the displayed time is on another day, the calendar moves to that day, unless the
+        /// record on show is listed on the selected day: a record started at 23:59:30 at position
+        /// 45 s shows 00:00:15 and keeps its start day, so the grid keeps it and it plays on.
         /// </summary>
         public DateTime CurrentDateTime
         {
@@ -2167,7 +2167,7 @@ namespace IpCameraViewer.Pages
             set
             {
                 _currentDateTime = value;
-                if (value.Date != SelectedDate)
+                if (value.Date != SelectedDate && CurrentRecord?.GetCreated().Date != SelectedDate)
                 {
                     SelectedDate = value.Date;
                 }
