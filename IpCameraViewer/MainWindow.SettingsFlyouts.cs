@@ -737,8 +737,7 @@ namespace IpCameraViewer
                     else
                     {
                         // Cloud settings reload the page only when an address frame is showing.
-                        // _currentFrame is used here without the null check applied below.
-                        needReloadPage |= _currentFrame.Item1 == Const.Frames.LiveView || _currentFrame.Item1 == Const.Frames.LiveView;
+                        needReloadPage |= _currentFrame?.Item1 == Const.Frames.LiveView || _currentFrame?.Item1 == Const.Frames.LiveView;
                         needReloadDecoder |= true;
                     }
                 }
