@@ -85,10 +85,10 @@ namespace IpCameraViewer.Tools
                     // default mode.
                     if (string.IsNullOrEmpty(ViewMode_asString)) return Const.UIMode.MainScreenViewModeDefault;
                     else if (Enum.TryParse(ViewMode_asString, true, out Const.UIMode mode)) return mode;
-                    else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode40x30.ToString())) return Const.UIMode.MainScreenViewMode40x30;
-                    else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode80x60.ToString())) return Const.UIMode.MainScreenViewMode80x60;
-                    else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode20x15.ToString())) return Const.UIMode.MainScreenViewMode20x15;
-                    else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode10x7.ToString())) return Const.UIMode.MainScreenViewMode10x7;
+                    else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode40x30.ToString().ToLower())) return Const.UIMode.MainScreenViewMode40x30;
+                    else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode80x60.ToString().ToLower())) return Const.UIMode.MainScreenViewMode80x60;
+                    else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode20x15.ToString().ToLower())) return Const.UIMode.MainScreenViewMode20x15;
+                    else if (ViewMode_asString.ToLower().Contains(Const.UIMode.MainScreenViewMode10x7.ToString().ToLower())) return Const.UIMode.MainScreenViewMode10x7;
                     else return Const.UIMode.MainScreenViewModeDefault;
                 }
             }
